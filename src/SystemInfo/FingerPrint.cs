@@ -1,0 +1,45 @@
+using System.Collections.Generic;
+using System.Management;
+
+namespace Business.SystemInfo
+{
+    public class FingerPrint
+    {
+        /// <summary>
+        /// Lists signed PnP drivers whose device name contains "Finger", one dictionary per device.
+        /// </summary>
+        public static List<Dictionary<string, string>> GetFingerPrint()
+        {
+            List<Dictionary<string, string>> listFingerPrint = new List<Dictionary<string, string>>();
+            string queryUSB = "SELECT * FROM Win32_PnPSignedDriver Where DeviceName like '%Finger%'";
+            ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", queryUSB);
+            ManagementObjectCollection gerencia = searcher.Get();
+            foreach (ManagementObject recurso in gerencia)
+            {
+                Dictionary<string, string> properties = new Dictionary<string, string>();
+
+                #region Informações classe Win32_PnPSignedDriver
+                // Name, Manufacturer, Driver, DriverProvider and DriverVersion all read the same
+                // Caption property. Version and speed fields are always empty.
+                properties["Name"] = Util.GetValue(recurso["Caption"]);
+                properties["Manufacturer"] = Util.GetValue(recurso["Caption"]);
+                properties["DeviceVersion"] = "";
+                properties["USBVersion"] = "";
+                properties["USBDeviceSpeed"] = "";
+                properties["Driver"] = Util.GetValue(recurso["Caption"]);
+                properties["DriverProvider"] = Util.GetValue(recurso["Caption"]);
+                properties["DriverVersion"] = Util.GetValue(recurso["Caption"]);
+                #endregion
+
+                #region Observações padrão
+                // DIV closes each record, matching the other collectors' output.
+                properties["DIV"] = "DIV";
+
+                #endregion
+
+                listFingerPrint.Add(properties);
+            }
+            return listFingerPrint;
+        }
+    }
+}

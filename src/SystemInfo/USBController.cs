@@ -1,0 +1,41 @@
+using System.Collections.Generic;
+using System.Management;
+
+namespace Business.SystemInfo
+{
+    public class USBController
+    {
+        /// <summary>
+        /// One dictionary per Win32_USBController instance with Name and Manufacturer;
+        /// DeviceVersion is always empty.
+        /// </summary>
+        public static List<Dictionary<string, string>> GetUSB()
+        {
+            List<Dictionary<string, string>> listCOntrole = new List<Dictionary<string, string>>();
+            string queryUSB = "SELECT * FROM Win32_USBController";
+            ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", queryUSB);
+            ManagementObjectCollection gerencia = searcher.Get();
+            foreach (ManagementObject recurso in gerencia)
+            {
+                Dictionary<string, string> properties = new Dictionary<string, string>();
+
+                #region Informações classe Win32_USBController
+                // Read but not placed in the output.
+                string deviceId = Util.GetValue(recurso["DeviceId"]);
+
+                properties["Name"] = Util.GetValue(recurso["Name"]);
+                properties["Manufacturer"] = Util.GetValue(recurso["Manufacturer"]);
+                properties["DeviceVersion"] = Util.GetValue(string.Empty);
+                #endregion
+
+                #region Observações padrão
+                properties["DIV"] = "DIV";
+
+                #endregion
+
+                listCOntrole.Add(properties);
+            }
+            return listCOntrole;
+        }
+    }
+}
