@@ -1,4 +1,3 @@
-using Evritra.TVT.LSC.Presentation;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

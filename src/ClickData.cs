@@ -1,5 +1,4 @@
 using Evritra.TVT.CustomerFeedback.Manager;
-using Evritra.TVT.LSC.Presentation;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

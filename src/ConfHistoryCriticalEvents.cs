@@ -1,10 +1,8 @@
-using EvritraServicesApp.PresentationView.Computer.Information.Pages;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Management;
-using System.Management.Instrumentation;
 using System.IO;
 using System.Xml.Serialization;
 using System.Xml;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Management;
-using Evritra.TVT.LSC.Presentation;
 using PerformanceMonitor;
 
 namespace Business

@@ -1,5 +1,4 @@
 using Business;
-using Evritra.TVT.LSC.Presentation;
 using System;
 using System.Collections.Generic;
 using System.Management;

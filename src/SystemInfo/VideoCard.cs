@@ -1,6 +1,5 @@
 using Business;
 
-using Evritra.TVT.LSC.Presentation;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
