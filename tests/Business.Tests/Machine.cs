@@ -36,7 +36,7 @@ namespace Business.Tests
                 Registry.LocalMachine.DeleteSubKeyTree(name);
         }
 
-        /// <summary>Adds a class to wmi.xml, each instance given as its XML, e.g. "&lt;instance Name='x'/&gt;".</summary>
+        /// <summary>Adds or replaces a class of wmi.xml, each instance given as its XML, e.g. "&lt;instance Name='x'/&gt;".</summary>
         public Machine Wmi(string nameSpace, string className, params string[] instances)
         {
             XElement ns = null;
@@ -45,6 +45,9 @@ namespace Business.Tests
                     ns = element;
             if (ns == null)
                 wmi.Add(ns = new XElement("namespace", new XAttribute("name", nameSpace)));
+            foreach (XElement old in ns.Elements("class"))
+                if ((string)old.Attribute("name") == className)
+                    old.Remove();
             XElement cls = new XElement("class", new XAttribute("name", className));
             foreach (string instance in instances)
                 cls.Add(XElement.Parse(instance));

@@ -88,6 +88,7 @@ namespace Business.SystemInfo.SmartAttributeInformation
 namespace Business.SystemInfo
 {
     // Smart attribute taken from the MSStorageDriver_ATAPISmartData wmi class.
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public struct SmartAttribute
     {
         /// <summary>
