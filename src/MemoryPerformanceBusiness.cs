@@ -28,7 +28,7 @@ namespace Business
         /// the upper bound.
         /// </summary>
         public static string TimeFromYesterDay24h =
-            (24 * 60 * 60 * 1000 - DateTime.Now.Hour * 60 * 60 * 1000 + DateTime.Now.Minute * 60 * 1000 +
+            (DateTime.Now.Hour * 60 * 60 * 1000 + DateTime.Now.Minute * 60 * 1000 +
              DateTime.Now.Second * 1000 + DateTime.Now.Millisecond).ToString();
 
         public const string TimeFromLast24Hours = "86400000";//in miliseconds
@@ -141,6 +141,7 @@ namespace Business
                         {
                             mostRecurrent = recurrent;
                         }                        
+                        recurrent = 0;
                     }
                     dateNow = Convert.ToDateTime(item.ElementAt(3).Value.ToString());
                 }
