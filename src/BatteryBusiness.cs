@@ -640,7 +640,7 @@ namespace Business
                     dic.Add("Warranty", "");
                     dic.Add("DIV", "DIV");
                     list.Add(dic);
-                    dic = new Dictionary<string, string>();
+                    dic = new Dictionary<string, string> { { "BatterySoftwareInstaled", "true" } };
                 }
                 if (list == null)
                 {
@@ -674,7 +674,7 @@ namespace Business
                     dic.Add("DIV", "DIV");
                     list.Add(dic);
 
-                    dic = new Dictionary<string, string>();
+                    dic = new Dictionary<string, string> { { "BatterySoftwareInstaled", "true" } };
                     dic.Add("ID", "");
                     dic.Add("BarCodingNumber", "");
                     dic.Add("BatteryNo", "second");
