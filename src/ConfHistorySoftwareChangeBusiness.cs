@@ -243,9 +243,8 @@ sort -Property DisplayName -Unique";
                         SoftwareChange lastObjectSoftwareChange = lstLastSoftwareChange.FirstOrDefault(p => p.Name.Equals(item.Name));
                         SoftwareChange changedObjectSoftwareChange = lstCurrentSoftwareChange.FirstOrDefault(c => c.Name.Equals(item.Name));
 
-                        // Update entries get no Date assignment in this method, so their Date
-                        // stays at whatever SoftwareChangeLOG initialises it to.
                         ComparePropertiesChanged(lastObjectSoftwareChange, changedObjectSoftwareChange, log);
+                        log.Date = Convert.ToDateTime(DateTime.Now, new System.Globalization.CultureInfo("en-US"));
 
                         // A version change yields two entries in DifferencesList with the same
                         // name, so the same update can be reached twice; the duplicate check below
