@@ -555,7 +555,7 @@ namespace Business
 
                         data.Add("rnrApp", rnrApp);
 
-                        data.Add("rnrStatus", (prgLastBackup.IndexOf("disable") < 0).ToString());
+                        data.Add("rnrStatus", (prgLastBackup.IndexOf("disable") < 0).ToString().ToLower());
 
 
                         var pos = lastTaskRun.IndexOf("time=");
