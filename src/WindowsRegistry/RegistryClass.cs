@@ -9,7 +9,9 @@ namespace WindowsRegistry
         /// </summary>
         public static RegistryKey GetRegistry(string path)
         {
-            return Registry.LocalMachine.OpenSubKey(path, false);
+            // The name is folded as .NET folds it (no repeated or trailing backslash): Mono keeps a
+            // key opened under an unfolded name in its cache after the key is deleted.
+            return Registry.LocalMachine.OpenSubKey(path.Replace(@"\\", @"\").TrimEnd('\\'), false);
         }
     }
 }
