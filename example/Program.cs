@@ -81,7 +81,24 @@ namespace Example
                 Console.WriteLine(result == null ? "(null)" : result);
             else
                 foreach (PropertyInfo property in result.GetType().GetProperties())
-                    Console.WriteLine(property.Name + ": " + property.GetValue(result));
+                {
+                    object value = property.GetValue(result);
+                    if (value is IEnumerable && !(value is string))
+                        foreach (object item in (IEnumerable)value)
+                            Console.WriteLine(Pair(item));
+                    else if (value != null && value.GetType().IsValueType && !value.GetType().IsPrimitive && !value.GetType().IsEnum && !(value is DateTime))
+                        foreach (FieldInfo field in value.GetType().GetFields())
+                            Console.WriteLine(property.Name + "." + field.Name + ": " + field.GetValue(value));
+                    else
+                        Console.WriteLine(property.Name + ": " + value);
+                }
+        }
+
+        /// <summary>An item with a Name and a Value, such as a PowerShell property, as "Name: Value".</summary>
+        static string Pair(object item)
+        {
+            PropertyInfo name = item.GetType().GetProperty("Name"), value = item.GetType().GetProperty("Value");
+            return name != null && value != null ? name.GetValue(item) + ": " + value.GetValue(item) : System.Convert.ToString(item);
         }
     }
 }
