@@ -23,11 +23,12 @@ namespace Business
         public static List<Dictionary<string, string>> InitValues()
         {
             Dictionary<string, string> properties = new Dictionary<string, string>();
-            properties["OS"] = Util.GetValue(GetFirst("Win32_OperatingSystem", "Caption"));
-            properties["SerialNumber"] = Util.GetValue(GetFirst("Win32_BIOS", "SerialNumber"));
-            properties["Product"] = Util.GetValue(GetFirst("Win32_ComputerSystemProduct", "Name"));
+            properties["OS"] = Util.GetValue(GetFirst("Win32_OperatingSystem")["Caption"]);
+            properties["SerialNumber"] = Util.GetValue(GetFirst("Win32_BIOS")["SerialNumber"]);
+            ManagementObject product = GetFirst("Win32_ComputerSystemProduct");
+            properties["Product"] = Util.GetValue(product["Name"]);
             // The family is the first word of the product version, e.g. "IdeaPad Y510p" gives IdeaPad.
-            string extension = Util.GetValue(GetFirst("Win32_ComputerSystemProduct", "Version")).Split(' ')[0];
+            string extension = Util.GetValue(product["Version"]).Split(' ')[0];
             properties["MachineTypeExtension"] = extension;
             if (extension.StartsWith("Think", StringComparison.OrdinalIgnoreCase))
                 properties["MachineType"] = "Think";
@@ -45,7 +46,7 @@ namespace Business
         public static bool IsWin8()
         {
             Version version;
-            return Version.TryParse(Util.GetValue(GetFirst("Win32_OperatingSystem", "Version")), out version) && version >= new Version(6, 2);
+            return Version.TryParse(Util.GetValue(GetFirst("Win32_OperatingSystem")["Version"]), out version) && version >= new Version(6, 2);
         }
 
         /// <summary>
@@ -59,11 +60,14 @@ namespace Business
             return result.ToString();
         }
 
-        private static object GetFirst(string wmiClass, string property)
+        /// <summary>
+        /// The first instance of the class; an empty object, whose properties read as null, when there is none.
+        /// </summary>
+        private static ManagementObject GetFirst(string wmiClass)
         {
-            foreach (ManagementObject mo in new ManagementObjectSearcher("root\\CIMV2", "SELECT " + property + " FROM " + wmiClass).Get())
-                return mo[property];
-            return null;
+            foreach (ManagementObject mo in new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM " + wmiClass).Get())
+                return mo;
+            return new ManagementObject();
         }
     }
 }
