@@ -129,9 +129,9 @@ namespace Business
                         string status = Infos[1].Replace("\r", "").Replace(":", "").Trim();
                         if (Infos[0].Trim() == "Erro")
                             return false;
-                        // Any status line reporting 0x0, 0x1 or 0x2 returns false, and so does a
-                        // line named "Erro". Only output with neither reaches true.
-                        if ((status == "0x0") || (status == "0x1") || (status == "0x2"))
+                        // Any status line reporting 0x0 or 0x1 returns false, and so does a line
+                        // named "Erro". Only output with neither reaches true.
+                        if ((status == "0x0") || (status == "0x1"))
                         //0x0 File History not Configured,0x1 Disabled,0x2 Enabled.
                         {
                             return false;
@@ -702,7 +702,6 @@ namespace Business
                     // Without the log file, rnrApp is not added, and rnrCanceled keeps its
                     // registry value.
                     data.Add("rnrStatus", "false");
-                    data.Add("rnrBackupLocation", "");
                     data.Add("rnrNextBackup", "");
                     data.Add("rnrLastBackup", "");
 

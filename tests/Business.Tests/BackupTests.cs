@@ -84,6 +84,8 @@ namespace Business.Tests
                 machine.Reg(RnRKey + @"\Backups\Local\0", "DisplayDate", "12/01/2026").Reg(RnRKey + @"\Backups\Local\0", "DisplayTime", "10:00:00")
                     .Reg(RnRKey + @"\Backups\Local\1", "DisplayDate", "12/05/2026").Reg(RnRKey + @"\Backups\Local\1", "DisplayTime", "11:00:00");
                 Assert.Equal("true  2 USB Hard Drive " + machine.Folder + " true 12/20/2026 12:00:00 12/05/2026 11:00:00", Join(BackupBusiness.GetRnRInformation().Values));
+                File.Delete(Path.Combine(machine.Folder, @"C:\swshare\rr.log"));
+                Assert.Equal("true  2 USB Hard Drive false  ", Join(BackupBusiness.GetRnRInformation().Values));
             }
         }
 
@@ -92,9 +94,9 @@ namespace Business.Tests
         {
             using (Machine machine = SoftwareUpdateTests.Pc("6.2", "ThinkPad T14").File("filehistory", "Status: 0x2\r\n"))
             {
-                Assert.False(BackupBusiness.isFileHistory());
-                machine.File("filehistory", "Status: 0x3\r\n");
                 Assert.True(BackupBusiness.isFileHistory());
+                machine.File("filehistory", "Status: 0x1\r\n");
+                Assert.False(BackupBusiness.isFileHistory());
                 machine.File("filehistory", "Erro: not found\r\n");
                 Assert.False(BackupBusiness.isFileHistory());
             }
