@@ -145,8 +145,7 @@ namespace Business
                     }
                     dateNow = Convert.ToDateTime(item.ElementAt(3).Value.ToString());
                 }
-                // A run only counts once it is closed by a larger gap, so a run that reaches the
-                // end of the list is not included.
+                if (recurrent > mostRecurrent) mostRecurrent = recurrent;
                 properties.Add("AlertMemoryInterval", mostRecurrent >= 12 ? "true" : "false");//12 intervals of 15 seconds are 3 minutes
                 data.Add(properties);
                 return data;

@@ -50,6 +50,10 @@ namespace Business.Tests
                 Assert.Equal("true", row["AlertMemory5x"]);
                 Assert.Equal("true", row["AlertMemoryInterval"]);
             }
+            using (Pla(Alerts(0, 14)))
+            {
+                Assert.Equal("true", MemoryPerformanceBusiness.GetAlertsMemory().Single()["AlertMemoryInterval"]);
+            }
         }
 
         [Fact]
