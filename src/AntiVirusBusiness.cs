@@ -222,14 +222,13 @@ namespace Business {
                             data.Clear();
                             data.Add(properties);
                         }
-                        // The weaker states only replace a chosen product when the first listed
-                        // product is disabled.
-                        if ((data.Count() == 0 || allAVs[0]["ScanningStatus"] == "disabled") && properties["ScanningStatus"] == "enabled" && properties["UpToDateStatus"] == "false")
+                        // The weaker states only replace a chosen product that is disabled.
+                        if ((data.Count() == 0 || data[0]["ScanningStatus"] == "disabled") && properties["ScanningStatus"] == "enabled" && properties["UpToDateStatus"] == "false")
                         {
                             data.Clear();
                             data.Add(properties);
                         }
-                        if ((data.Count() == 0 || allAVs[0]["ScanningStatus"] == "disabled") && properties["ScanningStatus"] == "disabled" && properties["UpToDateStatus"] == "true")
+                        if ((data.Count() == 0 || data[0]["ScanningStatus"] == "disabled") && properties["ScanningStatus"] == "disabled" && properties["UpToDateStatus"] == "true")
                         {
                             data.Clear();
                             data.Add(properties);

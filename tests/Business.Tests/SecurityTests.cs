@@ -37,6 +37,11 @@ namespace Business.Tests
                 var alert = AntiVirusBusiness.GetAlertsAntiviruses().Single();
                 Assert.Equal(new[] { "NONCRITICAL", "AVUpToDate" }, new[] { alert["Type"], alert["Name"] });
             }
+            using (new Machine().Wmi(SecurityCenter, "AntivirusProduct",
+                "<instance displayName='Off' productState='393216'/>", "<instance displayName='On' productState='397312'/>", "<instance displayName='Old' productState='266256'/>"))
+            {
+                Assert.Equal("On", AntiVirusBusiness.GetAntivirusesData().Single()["ProductName"]);
+            }
         }
 
         [Fact]
