@@ -1,7 +1,7 @@
 namespace PerformanceMonitor
 {
     /// <summary>
-    /// Performance monitor alerts; nothing calls a member yet.
+    /// The performance monitor alert utility that MemoryPerformanceBusiness.GetEventAlertsMemory creates.
     /// </summary>
     public class Alerts
     {
