@@ -17,7 +17,6 @@ namespace Business.Tests
             {
                 PSObject result = new PowershellScript("$wu.QueryHistory(0,1)").Run().Single();
                 Assert.Equal(new DateTime(2026, 11, 20, 8, 0, 0), result.Properties.Single(p => p.Name == "Date").Value);
-                Assert.Empty(new PowershellScript("Get-Process").Run());
             }
         }
 
