@@ -123,9 +123,9 @@ namespace Business {
                         // 266240 gives "41000", padded to "041000".
                         productState = "000000".ToString() + productState;
                         productState = productState.Substring(productState.Length - 6);
-                        // The middle byte "10" means scanning enabled; for "041000" it is "10", so
-                        // enabled.
-                        properties.Add("ScanningStatus", productState.Substring(2, 2) == "10" ? "enabled" : "disabled");
+                        // The middle byte "10" or "11" means scanning enabled; for "041000" it is
+                        // "10", so enabled.
+                        properties.Add("ScanningStatus", productState.Substring(2, 2) == "10" || productState.Substring(2, 2) == "11" ? "enabled" : "disabled");
                         // The last byte "00" means definitions up to date; for "041000" it is
                         // "00", so true.
                         properties.Add("UpToDateStatus", productState.Substring(4, 2) == "00" ? "true" : "false");
@@ -186,10 +186,9 @@ namespace Business {
                 var allAVs = GetAntivirusesDataALL();
                 foreach (var item in allAVs)
                 {
-                    // Throws KeyNotFoundException for an error entry from GetAntivirusesDataALL,
-                    // which has no AntivirusInstalled key; the catch below only handles
-                    // ManagementException.
-                    if (item["AntivirusInstalled"] == "true")
+                    // An error entry from GetAntivirusesDataALL has no AntivirusInstalled key and
+                    // is passed through like the not-installed placeholder.
+                    if (item.ContainsKey("AntivirusInstalled") && item["AntivirusInstalled"] == "true")
                     {
 
                         properties.Add("ProductState", item["ProductState"]);

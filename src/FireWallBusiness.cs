@@ -61,14 +61,14 @@ namespace Business
                     fireWall.Add("ProductName", Util.GetValue(fireWallProduct["displayName"]));
 
                     // ProductState is read as a hex string left-padded to six digits. Characters 2
-                    // and 3 hold the state byte, and "10" means enabled. For example 397568 is
-                    // 0x61100, padded to "061100", giving "11", which reads as disabled.
+                    // and 3 hold the state byte, and "10" or "11" means enabled. For example 397568
+                    // is 0x61100, padded to "061100", giving "11", which reads as enabled.
                     Int32 productStateInt = Convert.ToInt32(Util.GetValue(fireWallProduct["ProductState"]));
                     string productStateHex = string.Format("{0:X}", productStateInt);
 
                     productStateHex = "000000" + productStateHex;
                     productStateHex = productStateHex.Substring(productStateHex.Length - 6);
-                    fireWall.Add("FireWallStatus", productStateHex.Substring(2, 2) == "10" ? "enabled" : "disabled");
+                    fireWall.Add("FireWallStatus", productStateHex.Substring(2, 2) == "10" || productStateHex.Substring(2, 2) == "11" ? "enabled" : "disabled");
                     fireWall.Add("DIV", "DIV");
 
                     if (fireWall != null)
@@ -89,9 +89,10 @@ namespace Business
             catch (ManagementException ex)
             {
                 // On a WMI failure the error is added to the dictionary being built and returned
-                // as a row with the key "ERRO".
+                // as a row with the key "ERRO"; a row that is already listed is not listed twice.
                 fireWall.Add("ERRO", ex.Message);
-                listFireWall.Add(fireWall);
+                if (!listFireWall.Contains(fireWall))
+                    listFireWall.Add(fireWall);
                 return listFireWall;
             }
         }
@@ -208,8 +209,8 @@ namespace Business
         {
             // The key is opened read-only, and GetValue(key).ToString() throws when either the key
             // or the value is missing.
-            var reg = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(path, false);
-            return reg.GetValue(key).ToString();
+            using (var reg = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(path, false))
+                return reg.GetValue(key).ToString();
         }
     }
 }

@@ -17,11 +17,11 @@ namespace Business.Tests
         public void AntivirusStatesAreDecodedFromKnownValuesAndHexBytes()
         {
             using (new Machine().Wmi(SecurityCenter, "AntivirusProduct",
-                "<instance displayName='A' productState='262160'/>", "<instance displayName='B' productState='462848'/>"))
+                "<instance displayName='A' productState='262160'/>", "<instance displayName='B' productState='462848'/>", "<instance displayName='C' productState='332032'/>"))
             {
                 var rows = AntiVirusBusiness.GetAntivirusesDataALL();
-                Assert.Equal(new[] { "disabled", "enabled" }, rows.Select(r => r["ScanningStatus"]));
-                Assert.Equal(new[] { "false", "true" }, rows.Select(r => r["UpToDateStatus"]));
+                Assert.Equal(new[] { "disabled", "enabled", "enabled" }, rows.Select(r => r["ScanningStatus"]));
+                Assert.Equal(new[] { "false", "true", "true" }, rows.Select(r => r["UpToDateStatus"]));
                 Assert.All(rows, r => Assert.Equal("DIV", r["DIV"]));
             }
         }
@@ -58,7 +58,10 @@ namespace Business.Tests
         public void AntivirusWmiFailureGivesErrorRow()
         {
             using (new Machine())
+            {
                 Assert.Equal("Invalid namespace", AntiVirusBusiness.GetAntivirusesDataALL().Single()["ERRO"]);
+                Assert.Equal("Invalid namespace", AntiVirusBusiness.GetAntivirusesData().Single()["ERRO"]);
+            }
         }
 
         [Fact]
@@ -73,10 +76,11 @@ namespace Business.Tests
         [Fact]
         public void FirewallRowsChoiceAndAlerts()
         {
-            using (WithFirewallRegistry(new Machine(), 1, 0).Wmi(SecurityCenter, "FirewallProduct", "<instance displayName='Contoso' productState='266256'/>"))
+            using (WithFirewallRegistry(new Machine(), 1, 0).Wmi(SecurityCenter, "FirewallProduct",
+                "<instance displayName='Fabrikam' productState='397568'/>", "<instance displayName='Contoso' productState='266256'/>"))
             {
                 var all = FireWallBusiness.GetFireWallDataALL();
-                Assert.Equal(new[] { "Windows Firewall:disabled", "Contoso:enabled" }, all.Select(r => r["ProductName"] + ":" + r["FireWallStatus"]));
+                Assert.Equal(new[] { "Windows Firewall:disabled", "Fabrikam:enabled", "Contoso:enabled" }, all.Select(r => r["ProductName"] + ":" + r["FireWallStatus"]));
                 Assert.Equal("Contoso", FireWallBusiness.GetFireWallData().Single()["ProductName"]);
                 Assert.Equal("Contoso", SystemInfo.Firewall.GetFirewall().Single()["ProductName"]);
                 Assert.Empty(FireWallBusiness.GetAlertsFireWall());
@@ -86,7 +90,7 @@ namespace Business.Tests
         [Fact]
         public void DisabledFirewallsGiveOneAlertEach()
         {
-            using (WithFirewallRegistry(new Machine(), 0, 0).Wmi(SecurityCenter, "FirewallProduct", "<instance displayName='Contoso' productState='397568'/>"))
+            using (WithFirewallRegistry(new Machine(), 0, 0).Wmi(SecurityCenter, "FirewallProduct", "<instance displayName='Contoso' productState='393472'/>"))
             {
                 var alert = FireWallBusiness.GetAlertsFireWall().Single();
                 Assert.Equal(new[] { "NONCRITICAL", "Windows Firewall", "FWDisabled" }, new[] { alert["Type"], alert["ProductName"], alert["Name"] });
