@@ -116,14 +116,14 @@ namespace Business
                 // Symmetric difference by Description only: events whose text appears in just one
                 // of the current and saved lists. Dates are ignored, so a repeat of an identical
                 // message at a new time is not counted as new. Events that vanished from the
-                // Windows log also land here and are added to history.
+                // Windows log also land here: they rewrite the snapshot but are not added to history.
                 DifferencesList = lstCurrentCriticalEvents.Where(x => lstLastCriticalEvents.Any(x1 => x1.Description == x.Description) == false).Union(lstLastCriticalEvents.Where(x => lstCurrentCriticalEvents.Any(x1 => x1.Description == x.Description) == false)).ToList();
                 //SaveNewList
                 SaveNewList(lstCurrentCriticalEvents, lstLastCriticalEvents, DifferencesList);
             }
             // When forcedData is false all three lists are empty, so this only reloads the saved
             // history without appending anything.
-            var lstEventsProgram = GetProgramCriticalEvents(lstCurrentCriticalEvents, lstLastCriticalEvents, DifferencesList.ToList());
+            var lstEventsProgram = GetProgramCriticalEvents(lstCurrentCriticalEvents, lstLastCriticalEvents, DifferencesList.Intersect(lstCurrentCriticalEvents).ToList());
             //Save LOG List 
             SaveListLog(lstEventsProgram);
             // Half-open range [start, end): for day 5 of a month the range is midnight of day 5 up
@@ -136,9 +136,8 @@ namespace Business
 
         private static List<CriticalEventsLOG> GetProgramCriticalEvents(List<CriticalEvents> lstCurrentCriticalEvents, List<CriticalEvents> lstLastCriticalEvents, List<CriticalEvents> DifferencesList)
         {
-            // History grows by appending differences to the newest saved log file. Each forced run
-            // with differences re-adds every event that differs, so entries can repeat across
-            // runs.
+            // History grows by appending the new events to the newest saved log file. An event
+            // that vanished and later comes back is added again.
             var listEventLogCritical = GetListStartLastLOG();
             if ((DifferencesList != null) && DifferencesList.Count > 0)
             {
@@ -297,10 +296,10 @@ namespace Business
             {
                 try
                 {
-                    // The WMI timestamp is parsed with a literal "-000" suffix, so any other UTC
-                    // offset fails the parse and the catch below drops the event. The result is
+                    // The WMI timestamp is UTC, parsed with a literal "-000" suffix, so any other UTC
+                    // offset fails the parse and the catch below drops the event. The local time is
                     // turned back into a culture-dependent string and parsed again below.
-                    var datestring = DateTime.ParseExact(Util.GetValue(moReturnEvg["TimeGenerated"]), "yyyyMMddHHmmss.ffffff-000", customCulture).ToString();
+                    var datestring = DateTime.ParseExact(Util.GetValue(moReturnEvg["TimeGenerated"]), "yyyyMMddHHmmss.ffffff-000", customCulture, System.Globalization.DateTimeStyles.AssumeUniversal).ToString();
                     CriticalEvents ce = new CriticalEvents()
                     {
                         Description = Util.GetValue(moReturnEvg["Message"]).Replace("\r\n", "{BR}")
