@@ -167,10 +167,12 @@ namespace Business
                     if (lstCurrentInitService.FirstOrDefault(c => c.Name.Equals(item.Name)) != null && lstLastInitService.FirstOrDefault(c => c.Name.Equals(item.Name)) != null &&
                         DifferencesList.FirstOrDefault(c => c.Name.Equals(item.Name)) != null)
                     {
-                        // For a service in both snapshots, the direction comes only from the
-                        // current start mode. "Manual" counts as Add and any other mode as Remove,
-                        // whatever the state change was.
-                        if (lstCurrentInitService.FirstOrDefault(c => c.Name.Equals(item.Name)).Command.ToUpper() == "MANUAL")
+                        // For a service in both snapshots, an unchanged start mode (only the state
+                        // changed) is an Update. Otherwise the direction comes from the current
+                        // start mode: "Auto" counts as Add and any other mode as Remove.
+                        if (lstCurrentInitService.FirstOrDefault(c => c.Name.Equals(item.Name)).Command == lstLastInitService.FirstOrDefault(c => c.Name.Equals(item.Name)).Command)
+                            log.Command = "Update";
+                        else if (lstCurrentInitService.FirstOrDefault(c => c.Name.Equals(item.Name)).Command.ToUpper() == "AUTO")
                             log.Command = "Add";
                         else
                             log.Command = "Remove";

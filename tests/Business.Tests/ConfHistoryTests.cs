@@ -38,14 +38,18 @@ namespace Business.Tests
         {
             using (Machine machine = new Machine().Cimv2("Win32_Service",
                 "<instance Name='a' Caption='Alpha' State='Running' StartMode='Auto'/>",
-                "<instance Name='b' Caption='Beta' State='Running' StartMode='Auto'/>"))
+                "<instance Name='b' Caption='Beta' State='Running' StartMode='Auto'/>",
+                "<instance Name='d' Caption='Delta' State='Running' StartMode='Manual'/>",
+                "<instance Name='e' Caption='Epsilon' State='Running' StartMode='Auto'/>"))
             {
                 Assert.Empty(ConfHistoryInitServiceBusiness.GetProgramInitServiceData());
                 machine.Cimv2("Win32_Service",
                     "<instance Name='a' Caption='Alpha' State='Stopped' StartMode='Manual'/>",
-                    "<instance Name='c' Caption='Gamma' State='Running' StartMode='Auto'/>");
-                Assert.Equal(new[] { "Alpha:Add", "Beta:Remove", "Gamma:Add" }, Changes(ConfHistoryInitServiceBusiness.GetProgramInitServiceData()));
-                Assert.Equal(3, ConfHistoryInitServiceBusiness.GetProgramInitServiceDataByMonth(Month, Year).Count);
+                    "<instance Name='c' Caption='Gamma' State='Running' StartMode='Auto'/>",
+                    "<instance Name='d' Caption='Delta' State='Running' StartMode='Auto'/>",
+                    "<instance Name='e' Caption='Epsilon' State='Stopped' StartMode='Auto'/>");
+                Assert.Equal(new[] { "Alpha:Remove", "Beta:Remove", "Delta:Add", "Epsilon:Update", "Gamma:Add" }, Changes(ConfHistoryInitServiceBusiness.GetProgramInitServiceData()));
+                Assert.Equal(5, ConfHistoryInitServiceBusiness.GetProgramInitServiceDataByMonth(Month, Year).Count);
                 Assert.Empty(ConfHistoryInitServiceBusiness.GetProgramInitServiceDataByDay(Today, Month, (DateTime.Today.Year - 1).ToString()));
             }
         }
@@ -80,6 +84,28 @@ namespace Business.Tests
                 Assert.Equal(new[] { "report{BR}APPCRASH", "crash" }, ConfHistoryCriticalEvents.GetCriticalEventsData().Select(r => r["Description"]));
                 Assert.Equal("crash", ConfHistoryCriticalEvents.GetCriticalEventsDataByDay("5", "12", "2026").Single()["Description"]);
                 Assert.Equal(2, ConfHistoryCriticalEvents.GetCriticalEventsDataByMonth("12", "2026").Count);
+                // The crash has rolled out of the Windows log: the history keeps it once.
+                machine.Cimv2("Win32_NTLogEvent",
+                    "<instance Logfile='Application' SourceName='Windows Error Reporting' Message='report&#13;&#10;APPCRASH' TimeGenerated='20261209184500.000000-000'/>");
+                Assert.Equal(new[] { "report{BR}APPCRASH", "crash" }, ConfHistoryCriticalEvents.GetCriticalEventsData().Select(r => r["Description"]));
+            }
+            // The log's UTC time is dated in the machine's zone.
+            string zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "America/Sao_Paulo");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                using (new Machine().Cimv2("Win32_NTLogEvent",
+                    "<instance Logfile='Application' SourceName='Application Error' Message='crash' TimeGenerated='20261205013000.000000-000'/>"))
+                {
+                    Assert.Equal("12/04/2026", ConfHistoryCriticalEvents.GetCriticalEventsData().Single()["Date"]);
+                    Assert.Equal("crash", ConfHistoryCriticalEvents.GetCriticalEventsDataByDay("4", "12", "2026").Single()["Description"]);
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
             }
         }
 
