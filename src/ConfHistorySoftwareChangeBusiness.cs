@@ -206,8 +206,7 @@ sort -Property DisplayName -Unique";
             IEnumerable<SoftwareChange> add = current.Where(c => !previous.Any(p => p.Equals(c))); //Softwares que estao em current que nao estao em previous
             IEnumerable<SoftwareChange> remove = previous.Where(p => !current.Any(c => c.Equals(p))); //Softwares que estao em previous que nao estao em current
 
-            // Union uses Equals together with the default GetHashCode, which SoftwareChange does
-            // not override, so equal entries from add and remove are not merged here.
+            // Union uses Equals together with GetHashCode, so an entry listed twice is kept once.
             List<SoftwareChange> DifferencesList = add.Union(remove).ToList(); //Uni os dados
 
             return DifferencesList;

@@ -71,6 +71,14 @@ namespace Business
         }
 
         /// <summary>
+        /// Hashes the registry key name and version, the fields that Equals compares.
+        /// </summary>
+        public override int GetHashCode()
+        {
+            return (IdentifyingNumber + "|" + Version).GetHashCode();
+        }
+
+        /// <summary>
         /// Faz o mapeamento do objeto PSObject que esta no Powershell para o objeto fara manipular no c#
         /// </summary>
         /// <param name="powershellObject">ojbeto PSObject para ser transformado</param>
