@@ -503,9 +503,10 @@ namespace Business
                                     prgStatus = line;
                                 }
                                 // A cancel line restores the previous "BackupThread Started" line,
-                                // so a cancelled run never counts as the latest start.
+                                // so a cancelled run never counts as the latest start, and is counted.
                                 if (line.IndexOf("Backup Canceled") >= 0)
                                 {
+                                    canceledCount++;
                                     startIndexCancel = line;
                                     taskLastTimeRun = prgLocation2;
                                 }
