@@ -760,8 +760,8 @@ namespace Business
                 var winData = GetWindowsBackupInformation();
                 var rnrData = GetRnRInformation();
 
-                // Keys from both sources are copied into one dictionary, so a key present in both
-                // makes Add throw.
+                // Keys from both sources are copied into one dictionary; when both carry ERRO, the
+                // R&R error replaces the Windows one.
                 foreach (var valuesWin in winData)
                 {
                     backupData.Add(Util.GetValue(valuesWin.Key), Util.GetValue(valuesWin.Value));
@@ -769,7 +769,7 @@ namespace Business
 
                 foreach (var valuesRnr in rnrData)
                 {
-                    backupData.Add(Util.GetValue(valuesRnr.Key), Util.GetValue(valuesRnr.Value));
+                    backupData[Util.GetValue(valuesRnr.Key)] = Util.GetValue(valuesRnr.Value);
                 }
                 
                 // The File History flag is stored in lower case, to match the comparison in

@@ -129,6 +129,9 @@ namespace Business.Tests
                 Dictionary<string, string> row = BackupBusiness.GetBackupData().Single();
                 Assert.Equal("true false true DIV", Join(new[] { row["winStatus"], row["rnrInstaled"], row["isFileHistory"], row["DIV"] }));
             }
+            // Neither scheduled task: both sources give ERRO, and so does the joined row.
+            using (RnR("-backup scheduled").File("tasks.xml", "<tasks/>"))
+                Assert.True(BackupBusiness.GetBackupData().Single().ContainsKey("ERRO"));
         }
 
         [Fact]
