@@ -9,17 +9,16 @@ namespace Business
     public static class MemoryPerformanceBusiness
     {     
         /// <summary>
-        /// Milliseconds elapsed since local midnight, computed once when the class is first used
-        /// and never refreshed afterwards.
+        /// Milliseconds elapsed since local midnight, computed on each read.
         /// </summary>
-        public static string TimeFromPresentDay =
+        public static string TimeFromPresentDay =>
             (DateTime.Now.Hour * 60 * 60 * 1000 + DateTime.Now.Minute * 60 * 1000 + DateTime.Now.Second * 1000 + DateTime.Now.Millisecond).ToString();
 
         /// <summary>
         /// Milliseconds since yesterday's midnight: 24 hours plus the time elapsed today. At 10:00
         /// this is 36 hours, or 129600000.
         /// </summary>
-        public static string TimeFromYesterDay00h =
+        public static string TimeFromYesterDay00h =>
             (24 * 60 * 60 * 1000 + DateTime.Now.Hour * 60 * 60 * 1000 + DateTime.Now.Minute * 60 * 1000 +
              DateTime.Now.Second * 1000 + DateTime.Now.Millisecond).ToString();
 
@@ -27,7 +26,7 @@ namespace Business
         /// Used as the lower bound of the event age window together with TimeFromYesterDay00h as
         /// the upper bound.
         /// </summary>
-        public static string TimeFromYesterDay24h =
+        public static string TimeFromYesterDay24h =>
             (DateTime.Now.Hour * 60 * 60 * 1000 + DateTime.Now.Minute * 60 * 1000 +
              DateTime.Now.Second * 1000 + DateTime.Now.Millisecond).ToString();
 
