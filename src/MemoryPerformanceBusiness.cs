@@ -121,14 +121,14 @@ namespace Business
 
                 // Five or more memory alert events in the window raise AlertMemory5x.
                 properties.Add("AlertMemory5x", dataEvents.Count >= 5 ? "true" : "False");
-                DateTime dateNow = DateTime.Now;
+                DateTime dateNow = DateTime.MinValue;
                 TimeSpan spanTime;
                 int recurrent = 0;
                 int mostRecurrent=0;
                 foreach (Dictionary<string, string> item in dataEvents)
                 {
                     // Field 3 of each event is taken as its timestamp; the gap is measured against
-                    // the previous event, or against now for the first.
+                    // the previous event, so the first event starts a run without counting as a gap.
                     spanTime = Convert.ToDateTime(item.ElementAt(3).Value.ToString()) - dateNow;
                     if (spanTime.TotalSeconds <= SampleIntervalAlert)
                     {
