@@ -101,11 +101,10 @@ namespace Business
                 }
                 return filter5788;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                // On failure the message text is returned and ends up inside the XPath of the
-                // caller.
-                return ex.Message;
+                // On failure the error is passed on, so the caller reports it as its ERRO row.
+                throw;
             }
             finally
             {}
