@@ -738,7 +738,7 @@ namespace Business
             }
         }
 
-        private static string xmlWSBattery = "<wiInputForm source='YOUR_CLIENT_ID'><id>YOUR_CLIENT_ID</id><pw>YOUR_PASSWORD</pw><languag>English</language><type>1141</type><product>{0}</product><serial>{1}</serial><country>892</country><machine/><service/><upma/></wiInputForm>";
+        private static string xmlWSBattery = "<wiInputForm source='YOUR_CLIENT_ID'><id>YOUR_CLIENT_ID</id><pw>YOUR_PASSWORD</pw><language>English</language><type>1141</type><product>{0}</product><serial>{1}</serial><country>892</country><machine/><service/><upma/></wiInputForm>";
         private static string pathBaseWSbattery => (Environment.GetEnvironmentVariable("WARRANTY_SERVICE_URL") ?? "https://warranty.example") + "/ibapp/POIRequest.jsp?xml={0}";
 
         /// <summary>
