@@ -1106,7 +1106,7 @@ namespace Business
                     }
                     else
                     {
-                        assemPath = assemPath.Replace("Business.dll", @"Battery\32\LenovoEmExpandedAPI.dll");
+                        assemPath = assemPath.Replace("Business.dll", @"Battery\32");
                     }
                     var assem = Assembly.LoadFrom(assemPath + @"\PwrMgrIF.dll");
                     var type = assem.GetType("PowerManagerInterface.SmartBattery");
