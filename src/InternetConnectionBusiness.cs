@@ -268,7 +268,7 @@ namespace Business
         public static void PathSoftwareAccessConn(Dictionary<string, string> properties)
         {
             Microsoft.Win32.RegistryKey key = RegistryClass.GetRegistry(KeyWindowsRegistry);
-            if (key != null)
+            if (key != null && key.GetValue("Path") != null)
             {
                 // The Path value of the App Paths entry is the install folder; the executable name
                 // is appended to give the full path.
