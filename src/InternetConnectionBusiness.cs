@@ -273,6 +273,7 @@ namespace Business
                 // The Path value of the App Paths entry is the install folder; the executable name
                 // is appended to give the full path.
                 string temp = key.GetValue("Path").ToString();
+                key.Close();
                 // The indexer is used rather than Add, so this can safely run after other keys are
                 // set.
                 properties["AccessConnectionPath"] = Path.Combine(temp, "Access Connections.exe");
