@@ -203,8 +203,8 @@ namespace Business
         public static string TimeFromPresentDay = ((DateTime.Now.Hour * 60) * 60 * 1000 + DateTime.Now.Minute * 60 * 1000 + DateTime.Now.Second * 1000 + DateTime.Now.Millisecond).ToString();
 
         /// <summary>
-        /// Merges both dictionaries into one, so a key present in both would make Add throw and the
-        /// caught error produce only an ERRO entry.
+        /// Merges both dictionaries into one; when both carry ERRO, the update utility's error
+        /// replaces the Windows Update one.
         /// </summary>
         public static List<Dictionary<string, string>> GetSUData()
         {
@@ -223,7 +223,7 @@ namespace Business
 
                 foreach (KeyValuePair<string, string> entry in _TVSUInfo)
                 {
-                    properties.Add(Util.GetValue(entry.Key), Util.GetValue(entry.Value));
+                    properties[Util.GetValue(entry.Key)] = Util.GetValue(entry.Value);
                 }
                 properties.Add("DIV", "DIV");
                 subList.Add(properties);
