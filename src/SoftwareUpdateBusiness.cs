@@ -197,10 +197,9 @@ namespace Business
         }
 
         /// <summary>
-        /// Captured once when the class is first touched, not on each read, as milliseconds since
-        /// local midnight; 14:30:05.250 gives 52205250.
+        /// Milliseconds since local midnight, computed on each read; 14:30:05.250 gives 52205250.
         /// </summary>
-        public static string TimeFromPresentDay = ((DateTime.Now.Hour * 60) * 60 * 1000 + DateTime.Now.Minute * 60 * 1000 + DateTime.Now.Second * 1000 + DateTime.Now.Millisecond).ToString();
+        public static string TimeFromPresentDay => ((DateTime.Now.Hour * 60) * 60 * 1000 + DateTime.Now.Minute * 60 * 1000 + DateTime.Now.Second * 1000 + DateTime.Now.Millisecond).ToString();
 
         /// <summary>
         /// Merges both dictionaries into one; when both carry ERRO, the update utility's error
