@@ -44,6 +44,7 @@ namespace Business
                 // Key não existiu
                 if (keyAUOptions == null || keyAUOptions.GetValue("AUOptions") == null)
                 {
+                    if (keyAUOptions != null) keyAUOptions.Close();
                     // With no AUOptions value the status is reported as "0", which GetAlertsWU
                     // treats like any non-4 value and so raises NoAutomaticUpdateWU.
                     properties.Add("winIDStatus", "0");
@@ -53,6 +54,7 @@ namespace Business
                 }
 
                 properties.Add("winIDStatus", keyAUOptions.GetValue("AUOptions").ToString());
+                keyAUOptions.Close();
 
                 #region Identifica Download AutoUpdates
                 // Only AUOptions 4 counts as automatic download. Any other value leaves
