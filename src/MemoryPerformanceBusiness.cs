@@ -9,17 +9,16 @@ namespace Business
     public static class MemoryPerformanceBusiness
     {     
         /// <summary>
-        /// Milliseconds elapsed since local midnight, computed once when the class is first used
-        /// and never refreshed afterwards.
+        /// Milliseconds elapsed since local midnight, computed on each read.
         /// </summary>
-        public static string TimeFromPresentDay =
+        public static string TimeFromPresentDay =>
             (DateTime.Now.Hour * 60 * 60 * 1000 + DateTime.Now.Minute * 60 * 1000 + DateTime.Now.Second * 1000 + DateTime.Now.Millisecond).ToString();
 
         /// <summary>
         /// Milliseconds since yesterday's midnight: 24 hours plus the time elapsed today. At 10:00
         /// this is 36 hours, or 129600000.
         /// </summary>
-        public static string TimeFromYesterDay00h =
+        public static string TimeFromYesterDay00h =>
             (24 * 60 * 60 * 1000 + DateTime.Now.Hour * 60 * 60 * 1000 + DateTime.Now.Minute * 60 * 1000 +
              DateTime.Now.Second * 1000 + DateTime.Now.Millisecond).ToString();
 
@@ -27,7 +26,7 @@ namespace Business
         /// Used as the lower bound of the event age window together with TimeFromYesterDay00h as
         /// the upper bound.
         /// </summary>
-        public static string TimeFromYesterDay24h =
+        public static string TimeFromYesterDay24h =>
             (DateTime.Now.Hour * 60 * 60 * 1000 + DateTime.Now.Minute * 60 * 1000 +
              DateTime.Now.Second * 1000 + DateTime.Now.Millisecond).ToString();
 
@@ -102,11 +101,10 @@ namespace Business
                 }
                 return filter5788;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                // On failure the message text is returned and ends up inside the XPath of the
-                // caller.
-                return ex.Message;
+                // On failure the error is passed on, so the caller reports it as its ERRO row.
+                throw;
             }
             finally
             {}
@@ -122,14 +120,14 @@ namespace Business
 
                 // Five or more memory alert events in the window raise AlertMemory5x.
                 properties.Add("AlertMemory5x", dataEvents.Count >= 5 ? "true" : "False");
-                DateTime dateNow = DateTime.Now;
+                DateTime dateNow = DateTime.MinValue;
                 TimeSpan spanTime;
                 int recurrent = 0;
                 int mostRecurrent=0;
                 foreach (Dictionary<string, string> item in dataEvents)
                 {
                     // Field 3 of each event is taken as its timestamp; the gap is measured against
-                    // the previous event, or against now for the first.
+                    // the previous event, so the first event starts a run without counting as a gap.
                     spanTime = Convert.ToDateTime(item.ElementAt(3).Value.ToString()) - dateNow;
                     if (spanTime.TotalSeconds <= SampleIntervalAlert)
                     {

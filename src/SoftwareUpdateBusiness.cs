@@ -44,6 +44,7 @@ namespace Business
                 // Key não existiu
                 if (keyAUOptions == null || keyAUOptions.GetValue("AUOptions") == null)
                 {
+                    if (keyAUOptions != null) keyAUOptions.Close();
                     // With no AUOptions value the status is reported as "0", which GetAlertsWU
                     // treats like any non-4 value and so raises NoAutomaticUpdateWU.
                     properties.Add("winIDStatus", "0");
@@ -53,6 +54,7 @@ namespace Business
                 }
 
                 properties.Add("winIDStatus", keyAUOptions.GetValue("AUOptions").ToString());
+                keyAUOptions.Close();
 
                 #region Identifica Download AutoUpdates
                 // Only AUOptions 4 counts as automatic download. Any other value leaves
@@ -197,14 +199,13 @@ namespace Business
         }
 
         /// <summary>
-        /// Captured once when the class is first touched, not on each read, as milliseconds since
-        /// local midnight; 14:30:05.250 gives 52205250.
+        /// Milliseconds since local midnight, computed on each read; 14:30:05.250 gives 52205250.
         /// </summary>
-        public static string TimeFromPresentDay = ((DateTime.Now.Hour * 60) * 60 * 1000 + DateTime.Now.Minute * 60 * 1000 + DateTime.Now.Second * 1000 + DateTime.Now.Millisecond).ToString();
+        public static string TimeFromPresentDay => ((DateTime.Now.Hour * 60) * 60 * 1000 + DateTime.Now.Minute * 60 * 1000 + DateTime.Now.Second * 1000 + DateTime.Now.Millisecond).ToString();
 
         /// <summary>
-        /// Merges both dictionaries into one, so a key present in both would make Add throw and the
-        /// caught error produce only an ERRO entry.
+        /// Merges both dictionaries into one; when both carry ERRO, the update utility's error
+        /// replaces the Windows Update one.
         /// </summary>
         public static List<Dictionary<string, string>> GetSUData()
         {
@@ -223,7 +224,7 @@ namespace Business
 
                 foreach (KeyValuePair<string, string> entry in _TVSUInfo)
                 {
-                    properties.Add(Util.GetValue(entry.Key), Util.GetValue(entry.Value));
+                    properties[Util.GetValue(entry.Key)] = Util.GetValue(entry.Value);
                 }
                 properties.Add("DIV", "DIV");
                 subList.Add(properties);
