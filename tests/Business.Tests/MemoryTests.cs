@@ -35,7 +35,7 @@ namespace Business.Tests
         public void GetEventAlertsMemoryKeepsYesterdaysAlertsOfTheMemoryCollector()
         {
             DateTime yesterday = DateTime.Today.AddDays(-1);
-            using (Pla(new[] { Start("Other", 8), Event(2031, yesterday.AddHours(23), 7), Event(2031, yesterday.AddHours(23), 8), Event(2031, yesterday.AddHours(-1), 7) }))
+            using (Pla(new[] { Start("Other", 8), Event(2031, yesterday.AddHours(23), 7), Event(2031, yesterday.AddHours(23), 8), Event(2031, yesterday.AddHours(-1), 7), Event(2031, DateTime.Today.AddMinutes(1), 7) }))
             {
                 Assert.Equal("7", MemoryPerformanceBusiness.GetEventAlertsMemory().Single()["ProcessId"]);
             }
