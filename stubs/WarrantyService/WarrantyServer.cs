@@ -73,7 +73,7 @@ namespace WarrantyService
         }
 
         /// <summary>
-        /// The request's XML is not well formed, so product and serial are read from it as text.
+        /// Product and serial are read from the request's XML as text.
         /// </summary>
         static string Answer(string request)
         {
