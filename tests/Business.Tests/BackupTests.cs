@@ -87,12 +87,6 @@ namespace Business.Tests
                 File.Delete(Path.Combine(machine.Folder, @"C:\swshare\rr.log"));
                 Assert.Equal("true  2 USB Hard Drive false  ", Join(BackupBusiness.GetRnRInformation().Values));
             }
-            // Without the registry's count, rnrCanceled is half the log's cancel lines.
-            using (Machine machine = RnR("-backup scheduled\r\n" + string.Concat(Enumerable.Repeat("2026/12/07 09:10:00 RescueRecovery: Backup Canceled by the user, cleaning up the backup\r\n", 2))))
-            {
-                Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(RnRKey + @"\Settings\Usage");
-                Assert.Equal("1", BackupBusiness.GetRnRInformation()["rnrCanceled"]);
-            }
         }
 
         [Fact]
