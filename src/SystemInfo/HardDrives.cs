@@ -176,9 +176,8 @@ namespace Business.SystemInfo
                 properties["NegotiatedSignalingSpeed"] = Util.GetValue(string.Empty);
                 properties["FormFactor"] = Util.GetValue(string.Empty);
                 properties["RotationRate"] = Util.GetValue(string.Empty);
-                // Health values come from the first SMART record found, not one tied to this disk
-                // index.
-                GetTemperatureInformation(properties);
+                // Health values come from this disk's own SMART record, found by its PNP device id.
+                GetTemperatureInformation(properties, Util.GetValue(mo["PNPDeviceID"]));
                 properties["Status"] = Util.GetValue(string.Empty);
                 properties["MasterPasswordCapability"] = Util.GetValue(string.Empty);
                 properties["EraseTime"] = Util.GetValue(string.Empty);
@@ -190,7 +189,7 @@ namespace Business.SystemInfo
         /// Fills temperature and SMART counters; on "not supported" every key is set empty so the
         /// set stays complete.
         /// </summary>
-        private static void GetTemperatureInformation(Dictionary<string, string> properties)
+        private static void GetTemperatureInformation(Dictionary<string, string> properties, string pnpDeviceId)
         {
             try
             {
@@ -200,6 +199,9 @@ namespace Business.SystemInfo
                 ManagementObjectCollection queryCollection = searcher.Get();
                 foreach (ManagementObject mo in queryCollection)
                 {
+                    // A disk's SMART InstanceName is its PNP device id followed by "_0".
+                    if (!Util.GetValue(mo["InstanceName"]).StartsWith(pnpDeviceId + "_", StringComparison.OrdinalIgnoreCase))
+                        continue;
                     byte[] data = (byte[])mo["VendorSpecific"];
                     // Reads fixed positions 199 and 202 of the raw block as single bytes,
                     // independent of the attribute parsing.
@@ -304,7 +306,7 @@ namespace Business.SystemInfo
                     else
                         properties["StartStopCount"] = string.Empty;
 
-                    // Only the first SMART record is read.
+                    // Only this disk's SMART record is read.
                     break;
                 }
             }

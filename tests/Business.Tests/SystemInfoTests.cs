@@ -10,13 +10,13 @@ namespace Business.Tests
     {
         const string Driver = "<instance DeviceID='{0}' Manufacturer='Maker' DriverVersion='1.2' DriverDate='20200414000000.000000-000'/>";
 
-        static Machine Disk(string smart)
+        static Machine Disk(params string[] smart)
         {
             return new Machine()
                 .Cimv2("Win32_DiskPartition",
                     "<instance DeviceID='Disk #0, Partition #0' Index='0' DiskIndex='0'><property name='BootPartition' type='boolean'>true</property></instance>",
                     "<instance DeviceID='Disk #0, Partition #1' Index='1' DiskIndex='0'><property name='BootPartition' type='boolean'>false</property></instance>")
-                .Cimv2("Win32_DiskDrive", "<instance Index='0' InterfaceType='IDE' Caption='Disk' Model='M' Size='500105249280'/>")
+                .Cimv2("Win32_DiskDrive", "<instance Index='0' InterfaceType='IDE' Caption='Disk' Model='M' PNPDeviceID='IDE\\DISKM' Size='500105249280'/>")
                 .Cimv2("Win32_LogicalDisk", "<instance DeviceID='C:' Caption='C:' FileSystem='NTFS' Size='429496729600' FreeSpace='128849018880'/>")
                 .Cimv2("Win32_LogicalDiskToPartition",
                     "<instance Antecedent='\\\\PC\\root\\cimv2:Win32_DiskPartition.DeviceID=\"Disk #0, Partition #1\"' Dependent='\\\\PC\\root\\cimv2:Win32_LogicalDisk.DeviceID=\"C:\"'/>")
@@ -30,8 +30,9 @@ namespace Business.Tests
             smart[2] = 9; smart[5] = 98;      // power-on hours
             smart[14] = 12; smart[17] = 77;   // power cycles
             smart[199] = 38; smart[202] = 52; // temperatures
-            string hex = string.Concat(smart.Select(b => b.ToString("X2")));
-            using (Disk("<instance><property name='VendorSpecific' type='uint8[]'>" + hex + "</property></instance>"))
+            string hex = string.Concat(smart.Select(b => b.ToString("X2"))), other = new string('0', 724);
+            using (Disk("<instance InstanceName='IDE\\DiskN_0'><property name='VendorSpecific' type='uint8[]'>" + other + "</property></instance>",
+                "<instance InstanceName='IDE\\DiskM_0'><property name='VendorSpecific' type='uint8[]'>" + hex + "</property></instance>"))
             {
                 var drive = HardDrives.GetHardDrive().Single();
                 Assert.Equal(new[] { "Disk", "465.76", "500GB", "C:", "400.00GB", "120.00GB", "280.00GB", "OK" },
