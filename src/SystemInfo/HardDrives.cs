@@ -203,13 +203,14 @@ namespace Business.SystemInfo
                     if (!Util.GetValue(mo["InstanceName"]).StartsWith(pnpDeviceId + "_", StringComparison.OrdinalIgnoreCase))
                         continue;
                     byte[] data = (byte[])mo["VendorSpecific"];
-                    // Reads fixed positions 199 and 202 of the raw block as single bytes,
-                    // independent of the attribute parsing.
-                    string temperature = data[199].ToString();
-                    string maxTemperature = data[202].ToString();
-
-
                     SmartData smart = new SmartData(data);
+
+                    // Current and maximum temperature are raw bytes 0 and 3 of the Temperature
+                    // attribute (0xC2), wherever it sits; VendorData[0] is the worst value.
+                    SmartAttribute temperatureAttribute = smart.Attributes.Where(a => a.AttributeType == SmartAttributeType.Temperature).SingleOrDefault();
+                    string temperature = temperatureAttribute.VendorData == null ? string.Empty : temperatureAttribute.VendorData[1].ToString();
+                    string maxTemperature = temperatureAttribute.VendorData == null ? string.Empty : temperatureAttribute.VendorData[4].ToString();
+
 
 
                     properties["Temperature"] = temperature;

@@ -29,7 +29,7 @@ namespace Business.Tests
             byte[] smart = new byte[362];
             smart[2] = 9; smart[5] = 98;      // power-on hours
             smart[14] = 12; smart[17] = 77;   // power cycles
-            smart[199] = 38; smart[202] = 52; // temperatures
+            smart[26] = 0xC2; smart[31] = 38; smart[34] = 52; // temperatures, raw bytes 0 and 3
             string hex = string.Concat(smart.Select(b => b.ToString("X2"))), other = new string('0', 724);
             using (Disk("<instance InstanceName='IDE\\DiskN_0'><property name='VendorSpecific' type='uint8[]'>" + other + "</property></instance>",
                 "<instance InstanceName='IDE\\DiskM_0'><property name='VendorSpecific' type='uint8[]'>" + hex + "</property></instance>"))
