@@ -254,11 +254,9 @@ namespace Business.SystemInfo
                     else
                         properties["Reallocations"] = string.Empty;
 
-                    if (smart.Attributes.Where(a => a.AttributeType == SmartAttributeType.ReallocatedSectorsCount).Count() > 0)
+                    if (smart.Attributes.Where(a => a.AttributeType == SmartAttributeType.CurrentPendingSectorCount).Count() > 0)
                     {
-                        // Filled from attribute type ReallocatedSectorsCount although the key says
-                        // pending count.
-                        properties["PendingReallocationCount"] = smart.Attributes.Where(a => a.AttributeType == SmartAttributeType.ReallocatedSectorsCount).Single().Value.ToString();
+                        properties["PendingReallocationCount"] = smart.Attributes.Where(a => a.AttributeType == SmartAttributeType.CurrentPendingSectorCount).Single().Value.ToString();
                     }
                     else
                         properties["PendingReallocationCount"] = string.Empty;

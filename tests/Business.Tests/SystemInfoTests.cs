@@ -30,6 +30,7 @@ namespace Business.Tests
             smart[2] = 9; smart[5] = 98;      // power-on hours
             smart[14] = 12; smart[17] = 77;   // power cycles
             smart[26] = 0xC2; smart[31] = 38; smart[34] = 52; // temperatures, raw bytes 0 and 3
+            smart[38] = 0x05; smart[41] = 90; smart[50] = 0xC5; smart[53] = 80; // reallocated, pending sectors
             string hex = string.Concat(smart.Select(b => b.ToString("X2"))), other = new string('0', 724);
             using (Disk("<instance InstanceName='IDE\\DiskN_0'><property name='VendorSpecific' type='uint8[]'>" + other + "</property></instance>",
                 "<instance InstanceName='IDE\\DiskM_0'><property name='VendorSpecific' type='uint8[]'>" + hex + "</property></instance>"))
@@ -37,8 +38,8 @@ namespace Business.Tests
                 var drive = HardDrives.GetHardDrive().Single();
                 Assert.Equal(new[] { "Disk", "465.76", "500GB", "C:", "400.00GB", "120.00GB", "280.00GB", "OK" },
                     new[] { "Identification", "Size", "MarketedSize", "DriveLetter", "VolumeCapacity", "VolumeFreeSpace", "VolumeUsedSpace", "FirstDisk" }.Select(k => drive[k]));
-                Assert.Equal(new[] { "38", "52", "98", "77", "" },
-                    new[] { "Temperature", "MaximumTemperaturePowerCycle", "PowerOnHours", "PowerCycles", "LoadCycleCount" }.Select(k => drive[k]));
+                Assert.Equal(new[] { "38", "52", "98", "77", "", "80" },
+                    new[] { "Temperature", "MaximumTemperaturePowerCycle", "PowerOnHours", "PowerCycles", "LoadCycleCount", "PendingReallocationCount" }.Select(k => drive[k]));
             }
         }
 

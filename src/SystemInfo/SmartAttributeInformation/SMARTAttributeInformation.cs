@@ -75,6 +75,11 @@ namespace Business.SystemInfo.SmartAttributeInformation
         /// </summary>
         [Description("Reallocation Event Count")]
         ReallocationEventCount = 196,
+        /// <summary>
+        /// Same value as UltraDMACRCErrorCount, so lookups for either name hit the same attribute.
+        /// </summary>
+        [Description("Current Pending Sector Count")]
+        CurrentPendingSectorCount = 197,
         [Description("Off-Line Reallocation")]
         OffLineReallocation = 215,
         /// <summary>
