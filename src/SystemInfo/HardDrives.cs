@@ -160,9 +160,9 @@ namespace Business.SystemInfo
                 // Size in bytes → MB → GB with two decimals, e.g. 500107862016 bytes gives about
                 // 465.76.
                 properties["Size"] = (Util.ConvertBytesToMegabytes(Util.GetValueFloat(mo["Size"])) / 1024.0).ToString("n2");
-                // Only the digit count of the rounded value is used; the next line takes that many
-                // leading digits of the raw byte count.
-                String value = Util.ConvertKBytesToGigabytes((decimal.Parse(Util.GetValue(mo["Size"])))).ToString("n0");
+                // Only the digit count of the rounded value (no group separators) is used; the next
+                // line takes that many leading digits of the raw byte count.
+                String value = Util.ConvertKBytesToGigabytes((decimal.Parse(Util.GetValue(mo["Size"])))).ToString("F0");
                 // Gives a decimal-style size: with a raw 500107862016 and a 3-digit result, the
                 // text is "500".
                 value = (Util.GetValue(mo["Size"])).Substring(0, value.Length);

@@ -16,7 +16,7 @@ namespace Business.Tests
                 .Cimv2("Win32_DiskPartition",
                     "<instance DeviceID='Disk #0, Partition #0' Index='0' DiskIndex='0'><property name='BootPartition' type='boolean'>true</property></instance>",
                     "<instance DeviceID='Disk #0, Partition #1' Index='1' DiskIndex='0'><property name='BootPartition' type='boolean'>false</property></instance>")
-                .Cimv2("Win32_DiskDrive", "<instance Index='0' InterfaceType='IDE' Caption='Disk' Model='M' PNPDeviceID='IDE\\DISKM' Size='500105249280'/>")
+                .Cimv2("Win32_DiskDrive", "<instance Index='0' InterfaceType='IDE' Caption='Disk' Model='M' PNPDeviceID='IDE\\DISKM' Size='2000398934016'/>")
                 .Cimv2("Win32_LogicalDisk", "<instance DeviceID='C:' Caption='C:' FileSystem='NTFS' Size='429496729600' FreeSpace='128849018880'/>")
                 .Cimv2("Win32_LogicalDiskToPartition",
                     "<instance Antecedent='\\\\PC\\root\\cimv2:Win32_DiskPartition.DeviceID=\"Disk #0, Partition #1\"' Dependent='\\\\PC\\root\\cimv2:Win32_LogicalDisk.DeviceID=\"C:\"'/>")
@@ -36,7 +36,7 @@ namespace Business.Tests
                 "<instance InstanceName='IDE\\DiskM_0'><property name='VendorSpecific' type='uint8[]'>" + hex + "</property></instance>"))
             {
                 var drive = HardDrives.GetHardDrive().Single();
-                Assert.Equal(new[] { "Disk", "465.76", "500GB", "C:", "400.00GB", "120.00GB", "280.00GB", "OK" },
+                Assert.Equal(new[] { "Disk", "1,863.02", "2000GB", "C:", "400.00GB", "120.00GB", "280.00GB", "OK" },
                     new[] { "Identification", "Size", "MarketedSize", "DriveLetter", "VolumeCapacity", "VolumeFreeSpace", "VolumeUsedSpace", "FirstDisk" }.Select(k => drive[k]));
                 Assert.Equal(new[] { "38", "52", "98", "77", "", "80" },
                     new[] { "Temperature", "MaximumTemperaturePowerCycle", "PowerOnHours", "PowerCycles", "LoadCycleCount", "PendingReallocationCount" }.Select(k => drive[k]));
