@@ -43,9 +43,14 @@ namespace Business.SystemInfo
             foreach (ManagementObject info in collection)
             {
                 properties["Manufacturer"] = Util.GetValue(info["Manufacturer"]);
-                // Throws when DriverDate is shorter than eight characters, and nothing here
-                // catches it.
-                DateTime driverDate = DateTime.ParseExact(Util.GetValue(info["DriverDate"]).Substring(0, 8), "yyyyMMdd", new CultureInfo("en-US"));
+                // A DriverDate shorter than eight characters (or none) leaves the version alone.
+                string date = Util.GetValue(info["DriverDate"]);
+                if (date.Length < 8)
+                {
+                    properties["DriverVersion"] = Util.GetValue(info["DriverVersion"]);
+                    break;
+                }
+                DateTime driverDate = DateTime.ParseExact(date.Substring(0, 8), "yyyyMMdd", new CultureInfo("en-US"));
                 properties["DriverVersion"] = Util.GetValue(info["DriverVersion"]) + " " + driverDate.ToString("MM-dd-yyyy");
                 break;
             }

@@ -41,8 +41,12 @@ namespace Business.SystemInfo
             foreach (ManagementObject mobj in resultList)
             {
                 // WMI gives DriverDate as a CIM datetime that starts with yyyyMMdd. For example,
-                // "20190315000000.000000-000" becomes "03-15-2019".
-                DateTime date = DateTime.ParseExact(Util.GetValue(mobj["DriverDate"]).Substring(0,8), "yyyyMMdd", new CultureInfo("en-US"));
+                // "20190315000000.000000-000" becomes "03-15-2019". Without it the version stands
+                // alone.
+                string driverDate = Util.GetValue(mobj["DriverDate"]);
+                if (driverDate.Length < 8)
+                    return Util.GetValue(mobj["DriverVersion"]);
+                DateTime date = DateTime.ParseExact(driverDate.Substring(0,8), "yyyyMMdd", new CultureInfo("en-US"));
                 return Util.GetValue(mobj["DriverVersion"]) + " " + date.ToString("MM-dd-yyyy");
             }
             return String.Empty;

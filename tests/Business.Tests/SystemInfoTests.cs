@@ -78,14 +78,17 @@ namespace Business.Tests
         {
             using (new Machine()
                 .Cimv2("Win32_PnPSignedDriver", string.Format(Driver, @"ACPI\KBD\1"), string.Format(Driver, @"HDAUDIO\1"),
+                    "<instance DeviceID='HID\\3' DriverVersion='2.0'/>", "<instance DeviceID='HDAUDIO\\2' DriverVersion='3.0'/>",
                     "<instance DeviceID='USB\\FP' DeviceName='FingerPrint Reader' Caption='FP Sensor'/>")
-                .Cimv2("Win32_Keyboard", "<instance DeviceID='ACPI\\KBD\\1' Description='PS/2 Keyboard'/>", "<instance DeviceID='HID\\2' Description='HID Keyboard'/>")
-                .Cimv2("Win32_SoundDevice", "<instance DeviceID='HDAUDIO\\1' Caption='Audio' Manufacturer='Realtek'/>"))
+                .Cimv2("Win32_Keyboard", "<instance DeviceID='ACPI\\KBD\\1' Description='PS/2 Keyboard'/>", "<instance DeviceID='HID\\2' Description='HID Keyboard'/>",
+                    "<instance DeviceID='HID\\3' Description='Undated Keyboard'/>")
+                .Cimv2("Win32_SoundDevice", "<instance DeviceID='HDAUDIO\\1' Caption='Audio' Manufacturer='Realtek'/>", "<instance DeviceID='HDAUDIO\\2' Caption='Undated'/>"))
             {
                 var keyboards = Keyboard.GetKeyboard();
                 Assert.Equal(new[] { "Maker", "1.2 04-14-2020" }, new[] { keyboards[0]["Manufacturer"], keyboards[0]["DriverVersion"] });
                 Assert.False(keyboards[1].ContainsKey("DriverVersion"));
-                Assert.Equal("1.2 04-14-2020", SoundCard.GetSoundCard().Single()["DriverVersion"]);
+                Assert.Equal("2.0", keyboards[2]["DriverVersion"]);
+                Assert.Equal(new[] { "1.2 04-14-2020", "3.0" }, SoundCard.GetSoundCard().Select(s => s["DriverVersion"]));
                 Assert.Equal("FP Sensor", FingerPrint.GetFingerPrint().Single()["Name"]);
             }
         }
