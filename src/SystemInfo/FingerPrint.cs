@@ -19,16 +19,16 @@ namespace Business.SystemInfo
                 Dictionary<string, string> properties = new Dictionary<string, string>();
 
                 #region Informações classe Win32_PnPSignedDriver
-                // Name, Manufacturer, Driver, DriverProvider and DriverVersion all read the same
-                // Caption property. Version and speed fields are always empty.
+                // Name is the Caption; the driver fields read their own properties. Version and
+                // speed fields are always empty.
                 properties["Name"] = Util.GetValue(recurso["Caption"]);
-                properties["Manufacturer"] = Util.GetValue(recurso["Caption"]);
+                properties["Manufacturer"] = Util.GetValue(recurso["Manufacturer"]);
                 properties["DeviceVersion"] = "";
                 properties["USBVersion"] = "";
                 properties["USBDeviceSpeed"] = "";
-                properties["Driver"] = Util.GetValue(recurso["Caption"]);
-                properties["DriverProvider"] = Util.GetValue(recurso["Caption"]);
-                properties["DriverVersion"] = Util.GetValue(recurso["Caption"]);
+                properties["Driver"] = Util.GetValue(recurso["DriverName"]);
+                properties["DriverProvider"] = Util.GetValue(recurso["DriverProviderName"]);
+                properties["DriverVersion"] = Util.GetValue(recurso["DriverVersion"]);
                 #endregion
 
                 #region Observações padrão

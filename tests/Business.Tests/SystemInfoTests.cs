@@ -79,7 +79,7 @@ namespace Business.Tests
             using (new Machine()
                 .Cimv2("Win32_PnPSignedDriver", string.Format(Driver, @"ACPI\KBD\1"), string.Format(Driver, @"HDAUDIO\1"),
                     "<instance DeviceID='HID\\3' DriverVersion='2.0'/>", "<instance DeviceID='HDAUDIO\\2' DriverVersion='3.0'/>",
-                    "<instance DeviceID='USB\\FP' DeviceName='FingerPrint Reader' Caption='FP Sensor'/>")
+                    "<instance DeviceID='USB\\FP' DeviceName='FingerPrint Reader' Caption='FP Sensor' Manufacturer='Synaptics' DriverName='fp.inf' DriverProviderName='Synaptics Inc' DriverVersion='6.0'/>")
                 .Cimv2("Win32_Keyboard", "<instance DeviceID='ACPI\\KBD\\1' Description='PS/2 Keyboard'/>", "<instance DeviceID='HID\\2' Description='HID Keyboard'/>",
                     "<instance DeviceID='HID\\3' Description='Undated Keyboard'/>")
                 .Cimv2("Win32_SoundDevice", "<instance DeviceID='HDAUDIO\\1' Caption='Audio' Manufacturer='Realtek'/>", "<instance DeviceID='HDAUDIO\\2' Caption='Undated'/>"))
@@ -89,7 +89,9 @@ namespace Business.Tests
                 Assert.False(keyboards[1].ContainsKey("DriverVersion"));
                 Assert.Equal("2.0", keyboards[2]["DriverVersion"]);
                 Assert.Equal(new[] { "1.2 04-14-2020", "3.0" }, SoundCard.GetSoundCard().Select(s => s["DriverVersion"]));
-                Assert.Equal("FP Sensor", FingerPrint.GetFingerPrint().Single()["Name"]);
+                var finger = FingerPrint.GetFingerPrint().Single();
+                Assert.Equal(new[] { "FP Sensor", "Synaptics", "fp.inf", "Synaptics Inc", "6.0" },
+                    new[] { "Name", "Manufacturer", "Driver", "DriverProvider", "DriverVersion" }.Select(k => finger[k]));
             }
         }
 
