@@ -279,12 +279,12 @@ namespace Business.SystemInfo
                     else
                         properties["UltraDMACRCErrors"] = string.Empty;
 
-                    // Both lifetime maximum and minimum come from the same attribute, so they
-                    // always hold the same value.
+                    // Lifetime maximum and minimum are raw bytes 3 and 2 of the airflow temperature
+                    // attribute (0xBE); VendorData[0] is the worst value.
                     if (smart.Attributes.Where(a => a.AttributeType == SmartAttributeType.AirflowTemperatureWDC).Count() > 0)
                     {
 
-                        properties["SMARTMaximumTemperatureLifetime"] = smart.Attributes.Where(a => a.AttributeType == SmartAttributeType.AirflowTemperatureWDC).Single().Value.ToString();
+                        properties["SMARTMaximumTemperatureLifetime"] = smart.Attributes.Where(a => a.AttributeType == SmartAttributeType.AirflowTemperatureWDC).Single().VendorData[4].ToString();
                     }
                     else
                         properties["SMARTMaximumTemperatureLifetime"] = string.Empty;
@@ -292,7 +292,7 @@ namespace Business.SystemInfo
                     if (smart.Attributes.Where(a => a.AttributeType == SmartAttributeType.AirflowTemperatureWDC).Count() > 0)
                     {
 
-                        properties["SMARTMinimumTemperatureLifetime"] = smart.Attributes.Where(a => a.AttributeType == SmartAttributeType.AirflowTemperatureWDC).Single().Value.ToString();
+                        properties["SMARTMinimumTemperatureLifetime"] = smart.Attributes.Where(a => a.AttributeType == SmartAttributeType.AirflowTemperatureWDC).Single().VendorData[3].ToString();
                     }
                     else
                         properties["SMARTMinimumTemperatureLifetime"] = string.Empty;
