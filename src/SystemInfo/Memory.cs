@@ -71,9 +71,9 @@ namespace Business.SystemInfo
         {
             List<Dictionary<string, string>> memoryProperties = new List<Dictionary<string, string>>();
 
-            // Dividing MaxCapacity by 1024 here, and again in ConvertBytesToMegabytes later, gives
-            // GB when the source is in KB. For example, 16777216 becomes 16384, which becomes
-            // 16.00 GB.
+            // GetMaxMemory gives MaxCapacity in bytes; dividing by 1024 here gives KB, and
+            // ConvertBytesToMegabytes later gives GB. For example, 17179869184 becomes 16777216,
+            // which becomes 16.00 GB.
             long maxMemory = long.Parse(MemoryPerformanceBusiness.GetMaxMemory()[0]["MaxCapacity"].ToString());
             maxMemory /= 1024;
 
