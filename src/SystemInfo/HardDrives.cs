@@ -160,9 +160,9 @@ namespace Business.SystemInfo
                 // Size in bytes → MB → GB with two decimals, e.g. 500107862016 bytes gives about
                 // 465.76.
                 properties["Size"] = (Util.ConvertBytesToMegabytes(Util.GetValueFloat(mo["Size"])) / 1024.0).ToString("n2");
-                // Only the digit count of the rounded value is used; the next line takes that many
-                // leading digits of the raw byte count.
-                String value = Util.ConvertKBytesToGigabytes((decimal.Parse(Util.GetValue(mo["Size"])))).ToString("n0");
+                // Only the digit count of the rounded value (no group separators) is used; the next
+                // line takes that many leading digits of the raw byte count.
+                String value = Util.ConvertKBytesToGigabytes((decimal.Parse(Util.GetValue(mo["Size"])))).ToString("F0");
                 // Gives a decimal-style size: with a raw 500107862016 and a 3-digit result, the
                 // text is "500".
                 value = (Util.GetValue(mo["Size"])).Substring(0, value.Length);
@@ -176,9 +176,8 @@ namespace Business.SystemInfo
                 properties["NegotiatedSignalingSpeed"] = Util.GetValue(string.Empty);
                 properties["FormFactor"] = Util.GetValue(string.Empty);
                 properties["RotationRate"] = Util.GetValue(string.Empty);
-                // Health values come from the first SMART record found, not one tied to this disk
-                // index.
-                GetTemperatureInformation(properties);
+                // Health values come from this disk's own SMART record, found by its PNP device id.
+                GetTemperatureInformation(properties, Util.GetValue(mo["PNPDeviceID"]));
                 properties["Status"] = Util.GetValue(string.Empty);
                 properties["MasterPasswordCapability"] = Util.GetValue(string.Empty);
                 properties["EraseTime"] = Util.GetValue(string.Empty);
@@ -190,7 +189,7 @@ namespace Business.SystemInfo
         /// Fills temperature and SMART counters; on "not supported" every key is set empty so the
         /// set stays complete.
         /// </summary>
-        private static void GetTemperatureInformation(Dictionary<string, string> properties)
+        private static void GetTemperatureInformation(Dictionary<string, string> properties, string pnpDeviceId)
         {
             try
             {
@@ -200,14 +199,18 @@ namespace Business.SystemInfo
                 ManagementObjectCollection queryCollection = searcher.Get();
                 foreach (ManagementObject mo in queryCollection)
                 {
+                    // A disk's SMART InstanceName is its PNP device id followed by "_0".
+                    if (!Util.GetValue(mo["InstanceName"]).StartsWith(pnpDeviceId + "_", StringComparison.OrdinalIgnoreCase))
+                        continue;
                     byte[] data = (byte[])mo["VendorSpecific"];
-                    // Reads fixed positions 199 and 202 of the raw block as single bytes,
-                    // independent of the attribute parsing.
-                    string temperature = data[199].ToString();
-                    string maxTemperature = data[202].ToString();
-
-
                     SmartData smart = new SmartData(data);
+
+                    // Current and maximum temperature are raw bytes 0 and 3 of the Temperature
+                    // attribute (0xC2), wherever it sits; VendorData[0] is the worst value.
+                    SmartAttribute temperatureAttribute = smart.Attributes.Where(a => a.AttributeType == SmartAttributeType.Temperature).SingleOrDefault();
+                    string temperature = temperatureAttribute.VendorData == null ? string.Empty : temperatureAttribute.VendorData[1].ToString();
+                    string maxTemperature = temperatureAttribute.VendorData == null ? string.Empty : temperatureAttribute.VendorData[4].ToString();
+
 
 
                     properties["Temperature"] = temperature;
@@ -251,11 +254,9 @@ namespace Business.SystemInfo
                     else
                         properties["Reallocations"] = string.Empty;
 
-                    if (smart.Attributes.Where(a => a.AttributeType == SmartAttributeType.ReallocatedSectorsCount).Count() > 0)
+                    if (smart.Attributes.Where(a => a.AttributeType == SmartAttributeType.CurrentPendingSectorCount).Count() > 0)
                     {
-                        // Filled from attribute type ReallocatedSectorsCount although the key says
-                        // pending count.
-                        properties["PendingReallocationCount"] = smart.Attributes.Where(a => a.AttributeType == SmartAttributeType.ReallocatedSectorsCount).Single().Value.ToString();
+                        properties["PendingReallocationCount"] = smart.Attributes.Where(a => a.AttributeType == SmartAttributeType.CurrentPendingSectorCount).Single().Value.ToString();
                     }
                     else
                         properties["PendingReallocationCount"] = string.Empty;
@@ -278,12 +279,12 @@ namespace Business.SystemInfo
                     else
                         properties["UltraDMACRCErrors"] = string.Empty;
 
-                    // Both lifetime maximum and minimum come from the same attribute, so they
-                    // always hold the same value.
+                    // Lifetime maximum and minimum are raw bytes 3 and 2 of the airflow temperature
+                    // attribute (0xBE); VendorData[0] is the worst value.
                     if (smart.Attributes.Where(a => a.AttributeType == SmartAttributeType.AirflowTemperatureWDC).Count() > 0)
                     {
 
-                        properties["SMARTMaximumTemperatureLifetime"] = smart.Attributes.Where(a => a.AttributeType == SmartAttributeType.AirflowTemperatureWDC).Single().Value.ToString();
+                        properties["SMARTMaximumTemperatureLifetime"] = smart.Attributes.Where(a => a.AttributeType == SmartAttributeType.AirflowTemperatureWDC).Single().VendorData[4].ToString();
                     }
                     else
                         properties["SMARTMaximumTemperatureLifetime"] = string.Empty;
@@ -291,7 +292,7 @@ namespace Business.SystemInfo
                     if (smart.Attributes.Where(a => a.AttributeType == SmartAttributeType.AirflowTemperatureWDC).Count() > 0)
                     {
 
-                        properties["SMARTMinimumTemperatureLifetime"] = smart.Attributes.Where(a => a.AttributeType == SmartAttributeType.AirflowTemperatureWDC).Single().Value.ToString();
+                        properties["SMARTMinimumTemperatureLifetime"] = smart.Attributes.Where(a => a.AttributeType == SmartAttributeType.AirflowTemperatureWDC).Single().VendorData[3].ToString();
                     }
                     else
                         properties["SMARTMinimumTemperatureLifetime"] = string.Empty;
@@ -304,7 +305,7 @@ namespace Business.SystemInfo
                     else
                         properties["StartStopCount"] = string.Empty;
 
-                    // Only the first SMART record is read.
+                    // Only this disk's SMART record is read.
                     break;
                 }
             }
