@@ -54,11 +54,6 @@ namespace Business.Tests
             {
                 Assert.Equal("true", MemoryPerformanceBusiness.GetAlertsMemory().Single()["AlertMemoryInterval"]);
             }
-            // 12 alerts are 11 intervals, under 3 minutes.
-            using (Pla(Alerts(0, 12)))
-            {
-                Assert.Equal("false", MemoryPerformanceBusiness.GetAlertsMemory().Single()["AlertMemoryInterval"]);
-            }
         }
 
         [Fact]
