@@ -29,7 +29,7 @@ namespace Business
         /// <returns></returns>
         public static Dictionary<string, string> GetWindowsBackupInformation()
         {
-            Dictionary<string, string> teste;
+            Dictionary<string, string> taskInfo;
             var data = new Dictionary<string, string>();
             var culture = new CultureInfo("en-US");
 
@@ -37,11 +37,11 @@ namespace Business
             {
                 // The task data is read by position: element 0 as the enabled flag, 1 as the last
                 // run time and 2 as the next run time.
-                teste = TaskSchdlr.Task.GetTaskInformation(FolderWindowsBackup, TaskBackup);
+                taskInfo = TaskSchdlr.Task.GetTaskInformation(FolderWindowsBackup, TaskBackup);
                 // Any value other than "TRUE" (case-insensitive) is stored as "false".
-                data.Add("winStatus", teste.ElementAt(0).Value.ToString().ToUpper() == "FALSE"
+                data.Add("winStatus", taskInfo.ElementAt(0).Value.ToString().ToUpper() == "FALSE"
                                           ? "false"
-                                          : teste.ElementAt(0).Value.ToString().ToUpper() == "TRUE" ? "true" : "false");
+                                          : taskInfo.ElementAt(0).Value.ToString().ToUpper() == "TRUE" ? "true" : "false");
 
                 var winBkp = IsFirstWinBkp();
                 if (winBkp != "")
@@ -49,7 +49,7 @@ namespace Business
                     // Both times must be in en-US "MM/dd/yyyy HH:mm:ss". IsFirstWinBkp's result is
                     // parsed with this exact format, so if either side changes format, ParseExact
                     // throws. The keys added before that point stay in the returned data.
-                    var lastActivity = DateTime.ParseExact(teste.ElementAt(1).Value,
+                    var lastActivity = DateTime.ParseExact(taskInfo.ElementAt(1).Value,
                                                     "MM/dd/yyyy HH:mm:ss", culture);
 
                     var lastBackup = DateTime.ParseExact(winBkp,
@@ -60,7 +60,7 @@ namespace Business
                     if (lastActivity > lastBackup)
                     {
                         // Normal Backup
-                        data.Add("winLastBackup", Util.GetFormattedDate(teste.ElementAt(1).Value));
+                        data.Add("winLastBackup", Util.GetFormattedDate(taskInfo.ElementAt(1).Value));
                     }
                     else
                     {
@@ -74,12 +74,12 @@ namespace Business
                     data.Add("winLastBackup", string.Empty);
                 }
 
-                teste = TaskSchdlr.Task.GetTaskInformation(FolderWindowsBackup, TaskBackup);                
+                taskInfo = TaskSchdlr.Task.GetTaskInformation(FolderWindowsBackup, TaskBackup);                
 
                 if (Util.GetValue(data["winStatus"]) == "true")
                 {
                     // A next backup is reported only while the task is enabled.
-                    data.Add("winNextBackup", teste.ElementAt(2).Value);
+                    data.Add("winNextBackup", taskInfo.ElementAt(2).Value);
                 }
                 else
                 {
@@ -113,12 +113,12 @@ namespace Business
         {
             if (InitialValuesBusiness.IsWin8())
             {
-                string teste = RunFH();
+                string output = RunFH();
 
                 // Splitting on both CR and LF yields empty entries between "\r\n" pairs, and the
                 // length check skips them. Each other line is split at its first colon only, so it
                 // must contain a colon, or Infos[1] throws to the caller.
-                string[] fhInfo = teste.Split(new Char[] { '\n', '\r' });
+                string[] fhInfo = output.Split(new Char[] { '\n', '\r' });
 
                 foreach (string x in fhInfo)
                 {
@@ -272,11 +272,11 @@ namespace Business
                 const string winKeyFirstBackup =
                         @"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsBackup\Status";
 
-                var teste = WindowsRegistry.RegistryClass64.GetRegKey64(WindowsRegistry.RegistryClass64.HKEY_LOCAL_MACHINE, winKeyFirstBackup, "LastSuccess");
+                var lastSuccess = WindowsRegistry.RegistryClass64.GetRegKey64(WindowsRegistry.RegistryClass64.HKEY_LOCAL_MACHINE, winKeyFirstBackup, "LastSuccess");
 
-                if (teste == "")
+                if (lastSuccess == "")
                 {
-                    teste = WindowsRegistry.RegistryClass64.GetRegKey32(WindowsRegistry.RegistryClass64.HKEY_LOCAL_MACHINE, winKeyFirstBackup, "LastSuccess");
+                    lastSuccess = WindowsRegistry.RegistryClass64.GetRegKey32(WindowsRegistry.RegistryClass64.HKEY_LOCAL_MACHINE, winKeyFirstBackup, "LastSuccess");
                 }
 
                 var keyStatus = WindowsRegistry.RegistryClass.GetRegistry(winKeyFirstBackup);
@@ -288,9 +288,9 @@ namespace Business
                 // LastSuccess holds a FILETIME (100 ns ticks since 1601 UTC), which is converted
                 // to local time. A missing value makes ToString throw, and the catch returns "".
                 value = Convert.ToInt64(keyStatus.GetValue("LastSuccess").ToString());
-                var convValue = DateTime.FromFileTimeUtc(value);
-                DateTime otsimpleDateTime = TimeZoneInfo.ConvertTime(convValue, TimeZoneInfo.Local);
-                return Util.GetFormattedDate(otsimpleDateTime);
+                var utcDateTime = DateTime.FromFileTimeUtc(value);
+                DateTime localDateTime = TimeZoneInfo.ConvertTime(utcDateTime, TimeZoneInfo.Local);
+                return Util.GetFormattedDate(localDateTime);
                 
             }
             catch (Exception erro)
@@ -405,11 +405,11 @@ namespace Business
                }
                else
                {
-                   var teste = WindowsRegistry.RegistryClass.GetRegistry(winKeyToUse);
+                   var usageKey = WindowsRegistry.RegistryClass.GetRegistry(winKeyToUse);
                    data.Add("rnrCanceled",
-                           teste.GetValue("BackupsCanceled") == null
+                           usageKey.GetValue("BackupsCanceled") == null
                             ? "0"
-                            : teste.GetValue("BackupsCanceled").ToString());
+                            : usageKey.GetValue("BackupsCanceled").ToString());
                }
 
                 //  Location of Last Backup
@@ -425,25 +425,25 @@ namespace Business
                 }
                 else
                 {
-                    var teste = WindowsRegistry.RegistryClass.GetRegistry(winKeyToUse);
+                    var backupKey = WindowsRegistry.RegistryClass.GetRegistry(winKeyToUse);
 
                     // The first flag set to "1" wins, checked in the order local, second drive,
                     // network, USB. If none is set, rnrBackupLocation is never added.
-                    if (teste.GetValue("BackupLocal") != null && teste.GetValue("BackupLocal").ToString() == "1")
+                    if (backupKey.GetValue("BackupLocal") != null && backupKey.GetValue("BackupLocal").ToString() == "1")
                     {
                         data.Add("rnrBackupLocation", "Primary Hard Drive");
                     }
-                    else if (teste.GetValue("BackupSecond") != null && teste.GetValue("BackupSecond").ToString() == "1")
+                    else if (backupKey.GetValue("BackupSecond") != null && backupKey.GetValue("BackupSecond").ToString() == "1")
                     {                       
                         data.Add("rnrBackupLocation", "Second Hard Drive");
                     }
-                    else if (teste.GetValue("BackupNetwork") != null && teste.GetValue("BackupNetwork")
+                    else if (backupKey.GetValue("BackupNetwork") != null && backupKey.GetValue("BackupNetwork")
                                                                                 .ToString() == "1")
                     {
                       
                         data.Add("rnrBackupLocation", "Network");
                     }
-                    else if (teste.GetValue("BackupUSB") != null && teste.GetValue("BackupUSB").ToString() == "1")
+                    else if (backupKey.GetValue("BackupUSB") != null && backupKey.GetValue("BackupUSB").ToString() == "1")
                     {
                         data.Add("rnrBackupLocation", "USB Hard Drive");
                     }
@@ -452,11 +452,11 @@ namespace Business
                 var prgLastBackup = "";
                 var prgStatus = "";
                 var prgLocation = "";
-                var startIndexCancel = "";
+                var cancelLine = "";
 
                 var taskLastTimeRun = "";
                 int safeLocationStart = 0;
-                string prgLocation2 = "";
+                string previousTaskLastTimeRun = "";
 
                 if (File.Exists(FileLog))
                 {
@@ -486,12 +486,12 @@ namespace Business
 
                                 if (line.IndexOf("BackupThread Started") >= 0)
                                 {
-                                    // The earlier start line is kept in prgLocation2 before it is
-                                    // overwritten, so a later "Backup Canceled" line can restore
-                                    // it.
+                                    // The earlier start line is kept in previousTaskLastTimeRun
+                                    // before it is overwritten, so a later "Backup Canceled" line
+                                    // can restore it.
                                     if (taskLastTimeRun.Length > 0)
                                     {
-                                        prgLocation2 = taskLastTimeRun;
+                                        previousTaskLastTimeRun = taskLastTimeRun;
                                     }
 
                                     taskLastTimeRun = line;
@@ -507,8 +507,8 @@ namespace Business
                                 if (line.IndexOf("Backup Canceled") >= 0)
                                 {
                                     canceledCount++;
-                                    startIndexCancel = line;
-                                    taskLastTimeRun = prgLocation2;
+                                    cancelLine = line;
+                                    taskLastTimeRun = previousTaskLastTimeRun;
                                 }
                             }
                         }
@@ -561,16 +561,16 @@ namespace Business
 
                         var pos = lastTaskRun.IndexOf("time=");
 
-                        var otd = DateTime.Now;
+                        var triggerTime = DateTime.Now;
                         if (pos > 0)
                         {
-                            otd = Convert.ToDateTime(lastTaskRun.Substring(pos + 5, 19).ToString());
+                            triggerTime = Convert.ToDateTime(lastTaskRun.Substring(pos + 5, 19).ToString());
                         }
                         
                         var taskOccur = DateTime.Now; 
-                        taskOccur = taskOccur.AddHours(otd.Hour - taskOccur.Hour);
-                        taskOccur = taskOccur.AddMinutes(otd.Minute - taskOccur.Minute);
-                        taskOccur = taskOccur.AddSeconds(otd.Second - taskOccur.Second);
+                        taskOccur = taskOccur.AddHours(triggerTime.Hour - taskOccur.Hour);
+                        taskOccur = taskOccur.AddMinutes(triggerTime.Minute - taskOccur.Minute);
+                        taskOccur = taskOccur.AddSeconds(triggerTime.Second - taskOccur.Second);
 
                         #region Rnr Daily,Weekly,Monthly
                         if (lastTaskRun.IndexOf("triggertype=daily") > 0)
@@ -651,22 +651,22 @@ namespace Business
                                         // The subkey named SubKeyCount - 1 is read, which expects
                                         // the subkeys to be numbered 0..n-1. With 3 subkeys,
                                         // subkey "2" is read.
-                                        var teste =
+                                        var backupEntry =
                                                 WindowsRegistry.RegistryClass.GetRegistry(winKeyToUse + locat +
                                                                     (WindowsRegistry.RegistryClass.GetRegistry(winKeyToUse +
                                                                         locat)
                                                                         .SubKeyCount - 1)
                                                                         .ToString());
 
-                                        if (teste != null)
+                                        if (backupEntry != null)
                                         {
-                                            if (teste.GetValue("DisplayDate") != null)
+                                            if (backupEntry.GetValue("DisplayDate") != null)
                                             {
                                                 // DisplayDate and DisplayTime are joined and parsed
                                                 // with the current culture. A missing DisplayTime
                                                 // leaves only the date.
-                                                lastBkpD = Convert.ToDateTime(teste.GetValue("DisplayDate") + " " +
-                                                                                teste.GetValue("DisplayTime"));
+                                                lastBkpD = Convert.ToDateTime(backupEntry.GetValue("DisplayDate") + " " +
+                                                                                backupEntry.GetValue("DisplayTime"));
                                                 // lastBkpT holds the newest date seen so far, so
                                                 // after the loop lastBkpD is the latest backup over
                                                 // all locations.
