@@ -15,11 +15,11 @@ namespace Business
         public static List<Dictionary<String, String>> GetDeviceManager()
         {
             List<Dictionary<String, String>> deviceManager = new List<Dictionary<String, String>>();
-            Dictionary<String, String> atrr = new Dictionary<String, String>();
+            Dictionary<String, String> attr = new Dictionary<String, String>();
             
-            StringBuilder stb2 = new StringBuilder();
-            stb2.Append("SELECT Manufacturer, DeviceId, Status, Description, Name FROM Win32_PnPEntity WHERE Status = 'Error' AND NOT Description LIKE '%VPN%' AND NOT Description LIKE '%AGN%' ");
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", stb2.ToString());
+            StringBuilder query = new StringBuilder();
+            query.Append("SELECT Manufacturer, DeviceId, Status, Description, Name FROM Win32_PnPEntity WHERE Status = 'Error' AND NOT Description LIKE '%VPN%' AND NOT Description LIKE '%AGN%' ");
+            ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", query.ToString());
             foreach (ManagementObject queryObj in searcher.Get())
             {
 				string name=Util.GetValue(queryObj["Name"]);
@@ -29,15 +29,15 @@ namespace Business
 				// manufacturer value marks it as disabled instead.
 				string status="DeviceManagerNotInstalled";
                 if (manufacturer!=String.Empty) status="DeviceManagerDisabled";
-                atrr.Add("DeviceId", Util.GetValue(queryObj["DeviceId"]));
-                atrr.Add("Name", name);
-                atrr.Add("Description", Util.GetValue(queryObj["Description"]));
-                atrr.Add("Status", status);
-                atrr.Add("DIV", "DIV");
-                deviceManager.Add(atrr);
+                attr.Add("DeviceId", Util.GetValue(queryObj["DeviceId"]));
+                attr.Add("Name", name);
+                attr.Add("Description", Util.GetValue(queryObj["Description"]));
+                attr.Add("Status", status);
+                attr.Add("DIV", "DIV");
+                deviceManager.Add(attr);
                 // A new dictionary for each device. Reusing one would make Add throw on the second
                 // row's duplicate keys, and the list would hold the same object many times.
-                atrr = new Dictionary<String, String>();
+                attr = new Dictionary<String, String>();
             }
 
             return deviceManager;
@@ -51,12 +51,12 @@ namespace Business
         public static List<Dictionary<String, String>> GetAlertDeviceManager()
         {
             List<Dictionary<String, String>> errorDevice = new List<Dictionary<String, String>>();
-            Dictionary<String, String> atrr = new Dictionary<String, String>();
+            Dictionary<String, String> attr = new Dictionary<String, String>();
 
-            var stb2 = new StringBuilder();
-            stb2.Append("SELECT Manufacturer, DeviceId, Status, Description, Name FROM Win32_PnPEntity WHERE Status = 'Error' AND NOT Description LIKE '%VPN%' AND NOT Description LIKE '%AGN%' ");
+            var query = new StringBuilder();
+            query.Append("SELECT Manufacturer, DeviceId, Status, Description, Name FROM Win32_PnPEntity WHERE Status = 'Error' AND NOT Description LIKE '%VPN%' AND NOT Description LIKE '%AGN%' ");
 
-            var searcher = new ManagementObjectSearcher("root\\CIMV2", stb2.ToString());
+            var searcher = new ManagementObjectSearcher("root\\CIMV2", query.ToString());
 
             var collection = searcher.Get();
 
@@ -66,21 +66,21 @@ namespace Business
                 {
                     string manufacturer=Util.GetValue(queryObj["Manufacturer"]);
                     if (manufacturer!=String.Empty) {
-                        atrr.Add("Type", "NONCRITICAL");
-                        atrr.Add("DeviceName", Util.GetValue(queryObj["Name"]));
-                        atrr.Add("Name","DMDisabled");
-                        atrr.Add("DIV", "DIV");
-                        errorDevice.Add(atrr);
-                        atrr = new Dictionary<String, String>();
+                        attr.Add("Type", "NONCRITICAL");
+                        attr.Add("DeviceName", Util.GetValue(queryObj["Name"]));
+                        attr.Add("Name","DMDisabled");
+                        attr.Add("DIV", "DIV");
+                        errorDevice.Add(attr);
+                        attr = new Dictionary<String, String>();
                     }
                     else
                     {
-                        atrr.Add("Type", "CRITICAL");
-                        atrr.Add("DeviceName", Util.GetValue(queryObj["Name"]));
-                        atrr.Add("Name","DMNotInstalled");
-                        atrr.Add("DIV", "DIV");
-                        errorDevice.Add(atrr);
-                        atrr = new Dictionary<String, String>();
+                        attr.Add("Type", "CRITICAL");
+                        attr.Add("DeviceName", Util.GetValue(queryObj["Name"]));
+                        attr.Add("Name","DMNotInstalled");
+                        attr.Add("DIV", "DIV");
+                        errorDevice.Add(attr);
+                        attr = new Dictionary<String, String>();
                     }
                 }
             }

@@ -69,16 +69,16 @@ namespace Business
         }
         private static String GetEventId(string NameAlert)
         {
-            Dictionary<string, string> properties2 = new Dictionary<string, string>();
-            properties2.Add("Properties[0]", NameAlert);
+            Dictionary<string, string> properties = new Dictionary<string, string>();
+            properties.Add("Properties[0]", NameAlert);
             //daqui pegamos os id do events com nome do alert
 
-            string filter5788 = "";
-            int cont5788 = 0;
+            string filter = "";
+            int count = 0;
             try
             {
-                List<Dictionary<string, string>> data5788 = new List<Dictionary<string, string>>();
-                data5788 = EventAlert.GetEventAlert(
+                List<Dictionary<string, string>> startEvents = new List<Dictionary<string, string>>();
+                startEvents = EventAlert.GetEventAlert(
                     "Microsoft-Windows-Diagnosis-Pla/Operational",
                     String.Format(@"<QueryList>
 						  <Query Id=""0"" Path=""{0}"">
@@ -91,15 +91,15 @@ namespace Business
                         TimeFromYesterDay24h));
 
                 // With no start events, "@ProcessID=0" keeps the XPath valid.
-                if (data5788.Count == 0) filter5788 = "@ProcessID=0";
-                foreach (Dictionary<string, string> item in data5788)
+                if (startEvents.Count == 0) filter = "@ProcessID=0";
+                foreach (Dictionary<string, string> item in startEvents)
                 {
                     // Caps the filter at 21 process IDs because the check runs before increment.
-                    if (cont5788 > 20) break;
-                    filter5788 += (filter5788.Length > 0 ? " or " : "") + "@ProcessID=" + item.ElementAt(1).Value;
-                    cont5788++;
+                    if (count > 20) break;
+                    filter += (filter.Length > 0 ? " or " : "") + "@ProcessID=" + item.ElementAt(1).Value;
+                    count++;
                 }
-                return filter5788;
+                return filter;
             }
             catch (Exception)
             {
@@ -120,7 +120,7 @@ namespace Business
 
                 // Five or more memory alert events in the window raise AlertMemory5x.
                 properties.Add("AlertMemory5x", dataEvents.Count >= 5 ? "true" : "False");
-                DateTime dateNow = DateTime.MinValue;
+                DateTime lastEventDate = DateTime.MinValue;
                 TimeSpan spanTime;
                 int recurrent = 0;
                 int mostRecurrent=0;
@@ -128,7 +128,7 @@ namespace Business
                 {
                     // Field 3 of each event is taken as its timestamp; the gap is measured against
                     // the previous event, so the first event starts a run without counting as a gap.
-                    spanTime = Convert.ToDateTime(item.ElementAt(3).Value.ToString()) - dateNow;
+                    spanTime = Convert.ToDateTime(item.ElementAt(3).Value.ToString()) - lastEventDate;
                     if (spanTime.TotalSeconds <= SampleIntervalAlert)
                     {
                         recurrent++;
@@ -141,7 +141,7 @@ namespace Business
                         }                        
                         recurrent = 0;
                     }
-                    dateNow = Convert.ToDateTime(item.ElementAt(3).Value.ToString());
+                    lastEventDate = Convert.ToDateTime(item.ElementAt(3).Value.ToString());
                 }
                 if (recurrent > mostRecurrent) mostRecurrent = recurrent;
                 properties.Add("AlertMemoryInterval", mostRecurrent >= 12 ? "true" : "false");//12 intervals of 15 seconds are 3 minutes

@@ -11,24 +11,24 @@ namespace Business.SystemInfo
         public static List<Dictionary<string, string>> GetFingerPrint()
         {
             List<Dictionary<string, string>> listFingerPrint = new List<Dictionary<string, string>>();
-            string queryUSB = "SELECT * FROM Win32_PnPSignedDriver Where DeviceName like '%Finger%'";
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", queryUSB);
-            ManagementObjectCollection gerencia = searcher.Get();
-            foreach (ManagementObject recurso in gerencia)
+            string queryFingerPrint = "SELECT * FROM Win32_PnPSignedDriver Where DeviceName like '%Finger%'";
+            ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", queryFingerPrint);
+            ManagementObjectCollection collection = searcher.Get();
+            foreach (ManagementObject device in collection)
             {
                 Dictionary<string, string> properties = new Dictionary<string, string>();
 
                 #region Informações classe Win32_PnPSignedDriver
                 // Name is the Caption; the driver fields read their own properties. Version and
                 // speed fields are always empty.
-                properties["Name"] = Util.GetValue(recurso["Caption"]);
-                properties["Manufacturer"] = Util.GetValue(recurso["Manufacturer"]);
+                properties["Name"] = Util.GetValue(device["Caption"]);
+                properties["Manufacturer"] = Util.GetValue(device["Manufacturer"]);
                 properties["DeviceVersion"] = "";
                 properties["USBVersion"] = "";
                 properties["USBDeviceSpeed"] = "";
-                properties["Driver"] = Util.GetValue(recurso["DriverName"]);
-                properties["DriverProvider"] = Util.GetValue(recurso["DriverProviderName"]);
-                properties["DriverVersion"] = Util.GetValue(recurso["DriverVersion"]);
+                properties["Driver"] = Util.GetValue(device["DriverName"]);
+                properties["DriverProvider"] = Util.GetValue(device["DriverProviderName"]);
+                properties["DriverVersion"] = Util.GetValue(device["DriverVersion"]);
                 #endregion
 
                 #region Observações padrão

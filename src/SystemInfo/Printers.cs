@@ -13,17 +13,17 @@ namespace Business.SystemInfo
 			ManagementObjectCollection collection = searcher.Get();
 
 			List<Dictionary<string,string>> list=new List<Dictionary<string, string>>();
-			Dictionary<string, string> atrr;
+			Dictionary<string, string> attr;
 			foreach (ManagementObject queryObj in collection)
 			{
-				atrr=new Dictionary<string, string>();
-				atrr["Name"]=Util.GetValue(queryObj["Caption"]);
-				atrr["Model"]=Util.GetValue(queryObj["DriverName"]);
+				attr=new Dictionary<string, string>();
+				attr["Name"]=Util.GetValue(queryObj["Caption"]);
+				attr["Model"]=Util.GetValue(queryObj["DriverName"]);
 				// The printer's DeviceID is returned under the key "Path".
-				atrr["Path"]=Util.GetValue(queryObj["DeviceID"]);
-				atrr["IsDefault"]=Util.GetValue(queryObj["Default"]);
-				atrr["DIV"]="DIV";
-				list.Add(atrr);
+				attr["Path"]=Util.GetValue(queryObj["DeviceID"]);
+				attr["IsDefault"]=Util.GetValue(queryObj["Default"]);
+				attr["DIV"]="DIV";
+				list.Add(attr);
 			}
 			return list;
 		}

@@ -9,10 +9,10 @@ namespace Business.SystemInfo
 		public static List<Dictionary<string,string>> GetStartupPrograms(){
 			List<Dictionary<string,string>> list = new List<Dictionary<string, string>>();
 			Dictionary<string, string> properties;
-			String QUERY_POPUPS = "SELECT * FROM Win32_StartupCommand ";
-			ManagementObjectSearcher moSearcher2 = new ManagementObjectSearcher("root\\CIMV2",QUERY_POPUPS);
-			ManagementObjectCollection collection2 = moSearcher2.Get();
-			foreach (ManagementObject queryObj in collection2)
+			String query = "SELECT * FROM Win32_StartupCommand ";
+			ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2",query);
+			ManagementObjectCollection collection = searcher.Get();
+			foreach (ManagementObject queryObj in collection)
 			{
 				properties=new Dictionary<string, string>();
 				properties["Caption"]=Util.GetValue(queryObj["Caption"]);

@@ -11,20 +11,20 @@ namespace Business.SystemInfo
         /// </summary>
         public static List<Dictionary<string, string>> GetUSB()
         {
-            List<Dictionary<string, string>> listCOntrole = new List<Dictionary<string, string>>();
+            List<Dictionary<string, string>> listController = new List<Dictionary<string, string>>();
             string queryUSB = "SELECT * FROM Win32_USBController";
             ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", queryUSB);
-            ManagementObjectCollection gerencia = searcher.Get();
-            foreach (ManagementObject recurso in gerencia)
+            ManagementObjectCollection collection = searcher.Get();
+            foreach (ManagementObject controller in collection)
             {
                 Dictionary<string, string> properties = new Dictionary<string, string>();
 
                 #region Informações classe Win32_USBController
                 // Read but not placed in the output.
-                string deviceId = Util.GetValue(recurso["DeviceId"]);
+                string deviceId = Util.GetValue(controller["DeviceId"]);
 
-                properties["Name"] = Util.GetValue(recurso["Name"]);
-                properties["Manufacturer"] = Util.GetValue(recurso["Manufacturer"]);
+                properties["Name"] = Util.GetValue(controller["Name"]);
+                properties["Manufacturer"] = Util.GetValue(controller["Manufacturer"]);
                 properties["DeviceVersion"] = Util.GetValue(string.Empty);
                 #endregion
 
@@ -33,9 +33,9 @@ namespace Business.SystemInfo
 
                 #endregion
 
-                listCOntrole.Add(properties);
+                listController.Add(properties);
             }
-            return listCOntrole;
+            return listController;
         }
     }
 }
