@@ -88,13 +88,13 @@ namespace Business
         private static List<Dictionary<string, string>> GetProgramHardwareChangeData(DateTime dataParamI, DateTime dataParamF)
         {
             List<Dictionary<string, string>> HistoryList = new List<Dictionary<string, string>>();
-            String CPUInfoQuery = "SELECT DeviceId, Manufacturer,  Status, Description, Name, Service FROM Win32_PnPEntity";
-            ManagementObjectSearcher result = new ManagementObjectSearcher(@"root\CIMV2", CPUInfoQuery);
+            String pnpEntityQuery = "SELECT DeviceId, Manufacturer,  Status, Description, Name, Service FROM Win32_PnPEntity";
+            ManagementObjectSearcher searcher = new ManagementObjectSearcher(@"root\CIMV2", pnpEntityQuery);
             // Both bounds equal to DateTime.MinValue is the "whole history" request. Only that
             // call rescans devices, updates the snapshot and appends new changes. Day and month
             // requests just filter the stored log.
             bool forcedData = (dataParamI == DateTime.MinValue && dataParamF == DateTime.MinValue);
-            HistoryList = CompareListHardwareChange(result.Get(), dataParamI, dataParamF, forcedData);
+            HistoryList = CompareListHardwareChange(searcher.Get(), dataParamI, dataParamF, forcedData);
             return HistoryList;
         }
 
@@ -187,7 +187,7 @@ namespace Business
                     // timestamp to the second. This keeps both halves of a status change from
                     // being written within one second. Names caught by the private-name filter are
                     // never logged.
-                    if (!lstLastHardwareChangeLOG.Exists(l => l.DeviceId == log.DeviceId && l.Date.ToString("ddMMyyyyHHmmss") == log.Date.ToString("ddMMyyyyHHmmss")) && !ExistPrivatsNames(log.Name))
+                    if (!lstLastHardwareChangeLOG.Exists(l => l.DeviceId == log.DeviceId && l.Date.ToString("ddMMyyyyHHmmss") == log.Date.ToString("ddMMyyyyHHmmss")) && !ExistPrivateNames(log.Name))
                     {
                         lstLastHardwareChangeLOG.Add(log);
                     }
@@ -202,7 +202,7 @@ namespace Business
         /// <summary>
         ///  it's simple filter for private names
         /// </summary>
-        private static bool ExistPrivatsNames(string name)
+        private static bool ExistPrivateNames(string name)
         {
             // The match is on substrings of the upper-cased text. The text is "Name(Description)",
             // so a hit in the description also hides the device.

@@ -59,10 +59,10 @@ namespace Business
             List<Dictionary<string, string>> ListaModel = new List<Dictionary<string, string>>();
             // The month range runs from the 1st up to the 1st of the next month. AddMonths carries
             // over the year, so 12/2024 ends at 1/1/2025.
-            DateTime dataf = new DateTime(int.Parse(year), int.Parse(month), 1);
-            DateTime datal = dataf.AddMonths(1);
+            DateTime data = new DateTime(int.Parse(year), int.Parse(month), 1);
+            DateTime dataf = data.AddMonths(1);
             
-            ListaModel = GetProgramInitServiceData(dataf, datal);
+            ListaModel = GetProgramInitServiceData(data, dataf);
             return ListaModel;
         }
         /// <summary>
@@ -111,7 +111,7 @@ namespace Business
             // nothing to it.
             if (forcedData)
             {
-                lstCurrentInitService    = GetListinitServiceCurrent(managementObjectCollection).OrderBy(o => o.Name).ToList();
+                lstCurrentInitService    = GetListInitServiceCurrent(managementObjectCollection).OrderBy(o => o.Name).ToList();
                 lstLastInitService       = GetListInitServiceLast().OrderBy(o => o.Name).ToList();
 
                 // A service is different when no entry on the other side matches it on Name, State
@@ -381,7 +381,7 @@ namespace Business
             return null;
         }
 
-        static List<InitialServices> GetListinitServiceCurrent(ManagementObjectCollection managementObjectCollection)
+        static List<InitialServices> GetListInitServiceCurrent(ManagementObjectCollection managementObjectCollection)
         {
             List<InitialServices> list = new List<InitialServices>();
             InitialServices serviceInit;

@@ -103,10 +103,10 @@ namespace Business
         {
             List<System.Collections.Generic.Dictionary<string, string>> returnList = new List<System.Collections.Generic.Dictionary<string, string>>();
             System.Collections.Generic.Dictionary<string, string> returnDictionary = new System.Collections.Generic.Dictionary<string, string>();
-            var dataparamI = new DateTime(int.Parse(year), int.Parse(month), 1);
-            var dataparamF = dataparamI.AddMonths(1);
+            var dataParamI = new DateTime(int.Parse(year), int.Parse(month), 1);
+            var dataParamF = dataParamI.AddMonths(1);
 
-            returnList = GetRestorePointData(dataparamI, dataparamF);
+            returnList = GetRestorePointData(dataParamI, dataParamF);
 
             return returnList;
         }
@@ -195,11 +195,11 @@ namespace Business
             {
                 foreach (RestorePoint restore in DifferencesList)
                 {
-                    RestorePointLOG os = new RestorePointLOG();
-                    os.DateEvent = restore.DateEvent;
-                    os.Description = restore.Description;
+                    RestorePointLOG log = new RestorePointLOG();
+                    log.DateEvent = restore.DateEvent;
+                    log.Description = restore.Description;
 
-                    lstProgram.Add(os);
+                    lstProgram.Add(log);
                 }
             }
             List<RestorePointLOG> returnList = lstProgram
@@ -366,15 +366,15 @@ namespace Business
         {
             List<RestorePoint> returnList = new List<RestorePoint>();
             CultureInfo provider = new CultureInfo("en-US");
-            RestorePoint osAux;
+            RestorePoint restorePoint;
 
             foreach (ManagementObject queryObj in managementObjectCollection)
             {
                 //Filling instance with data
-                osAux = new RestorePoint();
+                restorePoint = new RestorePoint();
 
 
-                osAux.Description = Util.GetValue(queryObj["Description"]);
+                restorePoint.Description = Util.GetValue(queryObj["Description"]);
 
                 // The format expects CreationTime with a literal "-000" offset and six fractional
                 // digits, for example "20240115093000.123456-000". Any other offset makes
@@ -392,9 +392,9 @@ namespace Business
 
                 // Dates are kept and compared in local time, so a time zone change between runs
                 // makes every point look different from the snapshot.
-                osAux.DateEvent = LocalDateV;
+                restorePoint.DateEvent = LocalDateV;
                 //Adding instance to list
-                returnList.Add(osAux);
+                returnList.Add(restorePoint);
             }
             return returnList;
         }
@@ -420,9 +420,9 @@ namespace Business
                 minute = int.Parse(data.Substring(10, 2));
                 second = int.Parse(data.Substring(12, 2));
             }
-            DateTime siteDateTime = new DateTime(year, month, day, hour, minute, second);
-            siteDateTime = TimeZoneInfo.ConvertTimeToUtc(siteDateTime);
-            return siteDateTime;
+            DateTime dateTime = new DateTime(year, month, day, hour, minute, second);
+            dateTime = TimeZoneInfo.ConvertTimeToUtc(dateTime);
+            return dateTime;
         }
     }
 }

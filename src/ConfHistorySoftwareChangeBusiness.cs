@@ -341,7 +341,7 @@ sort -Property DisplayName -Unique";
         /// <returns>Instancia do software instalado anteriormente</returns>
         private static List<SoftwareChange> GetListStartLast()
         {
-            List<SoftwareChange> lstItemChangePath = new List<SoftwareChange>();
+            List<SoftwareChange> lstLastSoftwareChange = new List<SoftwareChange>();
 
             //Caso a pasta nao existe ela sera criada
             if (!Directory.Exists(PathSaveFileData))
@@ -360,14 +360,14 @@ sort -Property DisplayName -Unique";
                 doc.Load(content.FullName); //carrega o arquivo xml com o texto da ultima alteracao salva
 
                 XmlNodeReader nodereader = new XmlNodeReader(doc.DocumentElement); //Cria um serializer para o xml
-                XmlSerializer serializer = new XmlSerializer(lstItemChangePath.GetType()); //obtém o tipode dado que esta serializado na lista
+                XmlSerializer serializer = new XmlSerializer(lstLastSoftwareChange.GetType()); //obtém o tipode dado que esta serializado na lista
 
                 object item = serializer.Deserialize(nodereader); //Deserializa para a lista correspondente
 
                 return (List<SoftwareChange>)item;
             }
             else
-                return lstItemChangePath;
+                return lstLastSoftwareChange;
         }
 
         /// <summary>
@@ -490,18 +490,18 @@ sort -Property DisplayName -Unique";
             List<SoftwareChange> temp = new List<SoftwareChange>();
 
             //Soft/Software para as pesquisas que apresentam os dados no parametro Name ao inves de Caption
-            foreach (ManagementObject Object in managementObjectCollection)
+            foreach (ManagementObject queryObj in managementObjectCollection)
             {
-                if (!string.IsNullOrEmpty(Util.GetValue(Object["Name"])))
+                if (!string.IsNullOrEmpty(Util.GetValue(queryObj["Name"])))
                 {
                     SoftwareChange soft = new SoftwareChange()
                     {
-                        Name = Util.GetValue(Object["Name"]),
-                        Description = Util.GetValue(Object["Description"]),
-                        Caption = Util.GetValue(Object["Caption"]),
-                        IdentifyingNumber = Util.GetValue(Object["IdentifyingNumber"]),
-                        InstallDate = Util.GetValue(Object["InstallDate"]),
-                        Version = Util.GetValue(Object["Version"])
+                        Name = Util.GetValue(queryObj["Name"]),
+                        Description = Util.GetValue(queryObj["Description"]),
+                        Caption = Util.GetValue(queryObj["Caption"]),
+                        IdentifyingNumber = Util.GetValue(queryObj["IdentifyingNumber"]),
+                        InstallDate = Util.GetValue(queryObj["InstallDate"]),
+                        Version = Util.GetValue(queryObj["Version"])
                     };
                     if (soft.InstallDate != null)
                     {
@@ -536,7 +536,7 @@ sort -Property DisplayName -Unique";
             ManagementScope mScope = new ManagementScope(@"\\" + Environment.MachineName + @"\root\default");
             mScope.Connect();
             ManagementPath mPath = new ManagementPath("StdRegProv");
-            ManagementClass mClasss = new ManagementClass(mScope, mPath, null);
+            ManagementClass mClass = new ManagementClass(mScope, mPath, null);
 
             object[] objparams = new object[]
              {
@@ -547,7 +547,7 @@ sort -Property DisplayName -Unique";
 
             // EnumKey fills objparams[2] with the subkey names by reference; the return code
             // itself is not checked.
-            uint ret = (uint)mClasss.InvokeMethod("EnumKey", objparams);
+            uint ret = (uint)mClass.InvokeMethod("EnumKey", objparams);
             try
             {
                 if (null != objparams[2])
@@ -558,7 +558,7 @@ sort -Property DisplayName -Unique";
 
                     ManagementBaseObject iParams;
 
-                    iParams = mClasss.GetMethodParameters("GetStringValue");
+                    iParams = mClass.GetMethodParameters("GetStringValue");
                     iParams["hDefKey"] = (uint)2147483650;
                     string iValueName = "";
                     ManagementBaseObject oReg = null;
@@ -570,7 +570,7 @@ sort -Property DisplayName -Unique";
 
                         iParams["sSubKeyName"] = keyPath + @"\" + i;
                         iParams["sValueName"] = iValueName;
-                        oReg = mClasss.InvokeMethod("GetStringValue", iParams, null);
+                        oReg = mClass.InvokeMethod("GetStringValue", iParams, null);
 
                         // Subkeys without a DisplayName value are skipped entirely.
                         if (oReg != null && (uint)oReg["ReturnValue"] == 0)
@@ -587,7 +587,7 @@ sort -Property DisplayName -Unique";
 
                             iParams["sSubKeyName"] = keyPath + @"\" + i;
                             iParams["sValueName"] = iValueName;
-                            oReg = mClasss.InvokeMethod("GetStringValue", iParams, null);
+                            oReg = mClass.InvokeMethod("GetStringValue", iParams, null);
                             try
                             {
                                 if ((uint)oReg["ReturnValue"] == 0)
@@ -605,7 +605,7 @@ sort -Property DisplayName -Unique";
 
                             iParams["sSubKeyName"] = keyPath + @"\" + i;
                             iParams["sValueName"] = iValueName;
-                            oReg = mClasss.InvokeMethod("GetStringValue", iParams, null);
+                            oReg = mClass.InvokeMethod("GetStringValue", iParams, null);
                             try
                             {
                                 if ((uint)oReg["ReturnValue"] == 0)

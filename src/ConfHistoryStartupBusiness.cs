@@ -149,33 +149,33 @@ namespace Business
         private static List<StartupLOG> GetProgramStartup(List<Startup> lstCurrentStartup, List<Startup> lstLastStartup, List<Startup> DifferencesList)
         {           
             // Busca os dados e logs de alterações que já foram detectadas anteriormente
-            var log = GetListStartLastLOG();
+            var lstLog = GetListStartLastLOG();
 
             // Compara as listas e verifica a situação do startup para gerar uma lista de log das alterações
             if (DifferencesList != null && DifferencesList.Count > 0 && lstLastStartup.Count > 0)
             {
                 foreach (var item in DifferencesList)
                 {
-                    var log1 = new StartupLOG();
-                    log1.Name = item.Name;
+                    var log = new StartupLOG();
+                    log.Name = item.Name;
                     if (lstCurrentStartup.FirstOrDefault(c => c.Name.Equals(item.Name)) != null)
-                        log1.Command = "Add";
+                        log.Command = "Add";
                     else if (lstLastStartup.FirstOrDefault(c => c.Name.Equals(item.Name)) != null)
-                         log1.Command = "Remove";
+                         log.Command = "Remove";
                     else
-                        log1.Command = "None";
+                        log.Command = "None";
                     // The stamp is the current local time. The culture argument does not change
                     // the DateTime value.
-                    log1.Date = Convert.ToDateTime(DateTime.Now, new System.Globalization.CultureInfo("en-US"));
+                    log.Date = Convert.ToDateTime(DateTime.Now, new System.Globalization.CultureInfo("en-US"));
 
                     // Duplicate suppression compares name, command and date to the minute. The
                     // same change seen again in a later minute is logged again.
-                    if (!log.Exists(l => l.Name == log1.Name && l.Command == log1.Command && l.Date.ToString("ddMMyyyyHHmm") == log1.Date.ToString("ddMMyyyyHHmm")))
-                            log.Add(log1);
+                    if (!lstLog.Exists(l => l.Name == log.Name && l.Command == log.Command && l.Date.ToString("ddMMyyyyHHmm") == log.Date.ToString("ddMMyyyyHHmm")))
+                            lstLog.Add(log);
                 }
             }
 
-            var lstResult = log.OrderByDescending(l => l.Date).ToList();
+            var lstResult = lstLog.OrderByDescending(l => l.Date).ToList();
 
             return lstResult;
 
