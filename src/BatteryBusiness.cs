@@ -404,7 +404,7 @@ namespace Business
                 uint design_capacity = sb.GetDesignCapacity();
                 uint full_charge_capacity = sb.GetFullChargeCapacity();
 
-                DateTime manfacture_date = sb.GetManufactureDate();
+                DateTime manufacture_date = sb.GetManufactureDate();
                 DateTime first_used_date = sb.GetFirstUsedDate();
 
                 // Health colours are mapped to the same Poor, Fair, Good and Not installed labels
@@ -420,9 +420,9 @@ namespace Business
                 string warrantyDate = "";
                 // DateTime.MinValue is treated as no date from the API. The warranty is computed
                 // only when both dates are real.
-                if (manfacture_date != DateTime.MinValue && first_used_date != DateTime.MinValue)
+                if (manufacture_date != DateTime.MinValue && first_used_date != DateTime.MinValue)
                 {
-                    warrantyDate = GetWarrantyDate(manfacture_date.ToString(), first_used_date.ToString());
+                    warrantyDate = GetWarrantyDate(manufacture_date.ToString(), first_used_date.ToString());
                 }
 
                 dic.Add("BatteryNo", primaryBattery ? "main": "second");

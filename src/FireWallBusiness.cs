@@ -99,8 +99,8 @@ namespace Business
 
         private static INetFwMgr GetFirewallManager(String CLSID)
         {
-            var tFWM = Type.GetTypeFromCLSID(new Guid(CLSID));
-            return Activator.CreateInstance(tFWM) as INetFwMgr;
+            var firewallManagerType = Type.GetTypeFromCLSID(new Guid(CLSID));
+            return Activator.CreateInstance(firewallManagerType) as INetFwMgr;
         }
 
         /// <summary>

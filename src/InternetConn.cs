@@ -3,14 +3,14 @@ using System.Runtime.InteropServices;
 public class InternetConn
 {
     [DllImport("wininet.dll")]
-    private extern static bool InternetGetConnectedState(out int Description, int ReservedValue);
+    private extern static bool InternetGetConnectedState(out int flags, int reserved);
 
     /// <summary>
-    /// True when WinINet reports any connection state. The flags written to Desc are discarded.
+    /// True when WinINet reports any connection state. The flags it writes are discarded.
     /// </summary>
     public static bool IsConnectedToInternet()
     {
-        int Desc;
-        return InternetGetConnectedState(out Desc, 0);
+        int flags;
+        return InternetGetConnectedState(out flags, 0);
     }
 }

@@ -246,7 +246,7 @@ namespace Business
         {
             List<Dictionary<string, string>> subList = new List<Dictionary<string, string>>();
             Dictionary<string, string> properties = new Dictionary<string, string>();
-            CultureInfo binaryCulture = new CultureInfo("en-US");
+            CultureInfo cultureEN = new CultureInfo("en-US");
 
             try
             {
@@ -267,7 +267,7 @@ namespace Business
                     {
                         // Parsed with en-US, so GetFormattedDate must produce a format that
                         // culture accepts.
-                        DateTime dtLastUpdate = Convert.ToDateTime(Util.GetValue(entry["winDtLastUpdate"]), binaryCulture);
+                        DateTime dtLastUpdate = Convert.ToDateTime(Util.GetValue(entry["winDtLastUpdate"]), cultureEN);
                         TimeSpan ts = DateTime.Now - dtLastUpdate;
                         // From 30 to 60 days inclusive is non-critical; over 60 is critical, and
                         // under 30 raises nothing.
@@ -315,7 +315,7 @@ namespace Business
         {
             List<Dictionary<string, string>> subList = new List<Dictionary<string, string>>();
             Dictionary<string, string> properties = new Dictionary<string, string>();
-            CultureInfo binaryCulture = new CultureInfo("en-US");
+            CultureInfo cultureEN = new CultureInfo("en-US");
             List<Dictionary<string, string>> initialValues = new List<Dictionary<string, string>>();
 
             try
@@ -347,7 +347,7 @@ namespace Business
                         }
                         else
                         {
-                            DateTime dtLastUpdate = Convert.ToDateTime(Util.GetValue(entry["tvsuDtLastUpdate"]), binaryCulture);
+                            DateTime dtLastUpdate = Convert.ToDateTime(Util.GetValue(entry["tvsuDtLastUpdate"]), cultureEN);
                             TimeSpan ts = DateTime.Now - dtLastUpdate;
                             if (ts.TotalDays >= 30 && ts.TotalDays <= 60)
                             {

@@ -139,13 +139,12 @@ namespace Business.SystemInfo
         }
 
         /// <summary>
-        /// Caption here is the disk index used in the WQL filter; it is joined into the query as
-        /// text.
+        /// The disk index is joined into the WQL filter as text.
         /// </summary>
-        private static void GetInformationHD(long sizeHardDrive, Dictionary<string, string> properties, String caption)
+        private static void GetInformationHD(long sizeHardDrive, Dictionary<string, string> properties, String diskIndex)
         {
             //DISK
-            String selectQuery = "SELECT * FROM Win32_DiskDrive WHERE InterfaceType='IDE' and Index = '" + caption + "'";
+            String selectQuery = "SELECT * FROM Win32_DiskDrive WHERE InterfaceType='IDE' and Index = '" + diskIndex + "'";
 
             ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", selectQuery);
             ManagementObjectCollection queryCollection = searcher.Get();

@@ -100,13 +100,13 @@ namespace Business.SystemInfo
 
                 // The casts to the enums turn WMI codes into names. A code with no matching member
                 // prints as its bare number. A null or non-numeric value makes int.Parse throw.
-                string strFromFactorType =              ((FormFactor)int.Parse(Util.GetValue(physicalMemory["FormFactor"]))).ToString() +
+                string strFormFactorType =              ((FormFactor)int.Parse(Util.GetValue(physicalMemory["FormFactor"]))).ToString() +
                                                         " - " +
                                                         ((TypeMemory)int.Parse(Util.GetValue(physicalMemory["MemoryType"]))).ToString().Replace("_", " ");
 
                 // Dividing by 1048576 converts bytes to MB. For example, 8589934592 bytes becomes
                 // "8192 MB DIMM - DDR 2".
-                properties["Name"] =                    Util.GetValueFloat(physicalMemory["Capacity"]) / 1048576 + " MB " + strFromFactorType;
+                properties["Name"] =                    Util.GetValueFloat(physicalMemory["Capacity"]) / 1048576 + " MB " + strFormFactorType;
                 // capacity is in MB, so dividing by 1024 gives GB. For example, 16384 becomes
                 // "16.00 GB".
                 properties["TotalPhysicalMemory"] =     (capacity / 1024).ToString("n2") + " GB";
@@ -116,7 +116,7 @@ namespace Business.SystemInfo
                 GetPageFile(properties);
                 properties["Source"] =                  Util.GetValue(physicalMemory["DeviceLocator"]);
                 properties["MemorySize"] =              Util.GetValue(physicalMemory["Capacity"]);
-                properties["MemoryType"] =              strFromFactorType;
+                properties["MemoryType"] =              strFormFactorType;
                 properties["MemoryManufacturer"] =      Util.GetValue(physicalMemory["Manufacturer"]);
                 properties["MemoryManufacturerDate"] =  Util.GetValue(physicalMemory["InstallDate"]);
                 properties["MemoryPartNumber"] =        Util.GetValue(physicalMemory["PartNumber"]);
