@@ -308,7 +308,7 @@ namespace Business
                     // If the reparse fails, DateEvent stays DateTime.MinValue and the event is
                     // still kept.
                     if (DateTime.TryParse(datestring, out D))
-                        ce.DateEvent = Convert.ToDateTime(D, customCulture);
+                        ce.DateEvent = D;
                     lstCurrentCriticalEvents.Add(ce);
                 }
                 catch { }

@@ -182,7 +182,7 @@ namespace Business
                         log.Command = "None";
 
                     //add at the last list
-                    log.Date = Convert.ToDateTime(DateTime.Now, new CultureInfo("en-US"));
+                    log.Date = DateTime.Now;
                     // A log entry is skipped when one for the same DeviceId already has the same
                     // timestamp to the second. This keeps both halves of a status change from
                     // being written within one second. Names caught by the private-name filter are
@@ -380,7 +380,7 @@ namespace Business
                     Manufacturer = Util.GetValue(queryObj["Manufacturer"]),
                     Status = Util.GetValue(queryObj["Status"]),
                     Service = Util.GetValue(queryObj["Service"]),
-                    Date = Convert.ToDateTime(DateTime.Now, new CultureInfo("en-US", true))
+                    Date = DateTime.Now
                 };
 
                 // Entries whose Name is empty or the text "Null" are dropped, so they never reach

@@ -27,10 +27,6 @@ namespace Business
         }
 
         /// <summary>
-        /// The true flag lets the user's own changes to the en-US settings apply.
-        /// </summary>
-        static CultureInfo ciDates = new CultureInfo("en-US", true);
-        /// <summary>
         /// Retorna a lista de Serviços de Inicialização do dia informado
         /// </summary>
         /// <returns></returns>
@@ -192,9 +188,8 @@ namespace Business
                     }
 
                     // The stamp is the current time, not the time the change happened, so a change
-                    // is dated to the first call after it. Convert.ToDateTime returns the DateTime
-                    // unchanged; the culture is not used.
-                    log.Date = Convert.ToDateTime(DateTime.Now, ciDates);
+                    // is dated to the first call after it.
+                    log.Date = DateTime.Now;
 
                     // Duplicates are checked to the minute, so the same change found twice within
                     // one minute is logged once, but the same change found again in a later minute
@@ -393,7 +388,7 @@ namespace Business
                     Description = Util.GetValue(mo["Caption"]),
                     Command = Util.GetValue(mo["StartMode"]),
                     State = Util.GetValue(mo["State"]),
-                    Date = Convert.ToDateTime(DateTime.Now, ciDates)
+                    Date = DateTime.Now
                 };
 
                 list.Add(serviceInit);

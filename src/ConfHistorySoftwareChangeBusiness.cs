@@ -243,7 +243,7 @@ sort -Property DisplayName -Unique";
                         SoftwareChange changedObjectSoftwareChange = lstCurrentSoftwareChange.FirstOrDefault(c => c.Name.Equals(item.Name));
 
                         ComparePropertiesChanged(lastObjectSoftwareChange, changedObjectSoftwareChange, log);
-                        log.Date = Convert.ToDateTime(DateTime.Now, new System.Globalization.CultureInfo("en-US"));
+                        log.Date = DateTime.Now;
 
                         // A version change yields two entries in DifferencesList with the same
                         // name, so the same update can be reached twice; the duplicate check below
@@ -253,20 +253,18 @@ sort -Property DisplayName -Unique";
                     else if (lstCurrentSoftwareChange.FirstOrDefault(c => c.Name.Equals(item.Name)) != null)
                     {
                         log.Command = "Add";
-                        // Convert.ToDateTime on a DateTime returns it unchanged; the culture
-                        // argument has no effect on the stored value.
-                        log.Date = Convert.ToDateTime(DateTime.Now, new System.Globalization.CultureInfo("en-US"));
+                        log.Date = DateTime.Now;
                     }
                     else if (lstLastSoftwareChange.FirstOrDefault(c => c.Name.Equals(item.Name)) != null)
                     {
                         log.Command = "Remove";
-                        log.Date = Convert.ToDateTime(DateTime.Now, new System.Globalization.CultureInfo("en-US"));
+                        log.Date = DateTime.Now;
                     }
 
                     else
                     {
                         log.Command = "None";
-                        log.Date = Convert.ToDateTime(DateTime.Now, new System.Globalization.CultureInfo("en-US"));
+                        log.Date = DateTime.Now;
                     }
 
                     // Duplicates are matched by key, command and date to the minute, so a rerun
@@ -540,7 +538,7 @@ sort -Property DisplayName -Unique";
 
             object[] objparams = new object[]
              {
-                 (uint)2147483650,// HKLM hive.
+                 2147483650,// HKLM hive.
                  @keyPath,
                  null
              };
@@ -559,7 +557,7 @@ sort -Property DisplayName -Unique";
                     ManagementBaseObject iParams;
 
                     iParams = mClass.GetMethodParameters("GetStringValue");
-                    iParams["hDefKey"] = (uint)2147483650;
+                    iParams["hDefKey"] = 2147483650;
                     string iValueName = "";
                     ManagementBaseObject oReg = null;
 

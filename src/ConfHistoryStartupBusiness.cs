@@ -164,9 +164,8 @@ namespace Business
                          log.Command = "Remove";
                     else
                         log.Command = "None";
-                    // The stamp is the current local time. The culture argument does not change
-                    // the DateTime value.
-                    log.Date = Convert.ToDateTime(DateTime.Now, new System.Globalization.CultureInfo("en-US"));
+                    // The stamp is the current local time.
+                    log.Date = DateTime.Now;
 
                     // Duplicate suppression compares name, command and date to the minute. The
                     // same change seen again in a later minute is logged again.
@@ -337,10 +336,10 @@ namespace Business
             {
                 Startup properties = new Startup()
                 {                    
-                    Name = Util.GetValue(((ManagementObject)managementBaseObject)["Name"]),
-                    Description = Util.GetValue(((ManagementObject)managementBaseObject)["Description"]),
-                    Command = Util.GetValue(((ManagementObject)managementBaseObject)["Command"]),
-                    Date = Convert.ToDateTime(DateTime.Today, new System.Globalization.CultureInfo("en-US"))
+                    Name = Util.GetValue(managementBaseObject["Name"]),
+                    Description = Util.GetValue(managementBaseObject["Description"]),
+                    Command = Util.GetValue(managementBaseObject["Command"]),
+                    Date = DateTime.Today
                 };
 
                 lstStartup.Add(properties);
