@@ -121,7 +121,7 @@ namespace Business {
                         string productState = string.Format("{0:X}", val);
                         // Left-pads to six hex digits so the byte positions below are fixed, e.g.
                         // 266240 gives "41000", padded to "041000".
-                        productState = "000000".ToString() + productState;
+                        productState = "000000" + productState;
                         productState = productState.Substring(productState.Length - 6);
                         // The middle byte "10" or "11" means scanning enabled; for "041000" it is
                         // "10", so enabled.

@@ -39,9 +39,9 @@ namespace Business
                 // run time and 2 as the next run time.
                 taskInfo = TaskSchdlr.Task.GetTaskInformation(FolderWindowsBackup, TaskBackup);
                 // Any value other than "TRUE" (case-insensitive) is stored as "false".
-                data.Add("winStatus", taskInfo.ElementAt(0).Value.ToString().ToUpper() == "FALSE"
+                data.Add("winStatus", taskInfo.ElementAt(0).Value.ToUpper() == "FALSE"
                                           ? "false"
-                                          : taskInfo.ElementAt(0).Value.ToString().ToUpper() == "TRUE" ? "true" : "false");
+                                          : taskInfo.ElementAt(0).Value.ToUpper() == "TRUE" ? "true" : "false");
 
                 var winBkp = IsFirstWinBkp();
                 if (winBkp != "")
@@ -122,7 +122,7 @@ namespace Business
 
                 foreach (string x in fhInfo)
                 {
-                    string[] Infos = x.ToString().Split(new Char[] { ':' }, 2);
+                    string[] Infos = x.Split(new Char[] { ':' }, 2);
 
                     if (Infos[0].Replace("\r", "").Length > 0)
                     {
@@ -564,7 +564,7 @@ namespace Business
                         var triggerTime = DateTime.Now;
                         if (pos > 0)
                         {
-                            triggerTime = Convert.ToDateTime(lastTaskRun.Substring(pos + 5, 19).ToString());
+                            triggerTime = Convert.ToDateTime(lastTaskRun.Substring(pos + 5, 19));
                         }
                         
                         var taskOccur = DateTime.Now; 
@@ -585,7 +585,7 @@ namespace Business
                         if (lastTaskRun.IndexOf("triggertype=weekly") > 0)
                         {
                             var nextDay = lastTaskRun.Substring(lastTaskRun.IndexOf("day=") + 4, 1);
-                            while (taskOccur < DateTime.Now || !((int)taskOccur.DayOfWeek == Convert.ToInt16(nextDay.ToString())))
+                            while (taskOccur < DateTime.Now || !((int)taskOccur.DayOfWeek == Convert.ToInt16(nextDay)))
                             {
                                 taskOccur = taskOccur.AddDays(1);
                             }
@@ -602,7 +602,7 @@ namespace Business
                             {
                                 nextDay = (28 + ((DateTime.Now.Year % 4 == 0) ? 1 : 0)).ToString();
                             }
-                            while (taskOccur < DateTime.Now || !(taskOccur.Day == Convert.ToInt16(nextDay.ToString())))
+                            while (taskOccur < DateTime.Now || !(taskOccur.Day == Convert.ToInt16(nextDay)))
                             {
                                 taskOccur = taskOccur.AddDays(1);
                             }
@@ -612,7 +612,7 @@ namespace Business
                         // A next run in year 1950 or earlier is treated as no scheduled run.
                         if (taskschedulerrnr.ElementAt(2).Value != null && Convert.ToDateTime(taskschedulerrnr.ElementAt(2).Value).Year > 1950)
                         {
-                            data.Add("rnrNextBackup", taskschedulerrnr.ElementAt(2).Value.ToString());
+                            data.Add("rnrNextBackup", taskschedulerrnr.ElementAt(2).Value);
                         }
                         else
                         {

@@ -279,7 +279,7 @@ namespace Business
                         // capped at 100 and rounded with no decimals. For example, 42.5 Wh full
                         // against 50 Wh design gives 85, and 52 against 50 gives 104, which is
                         // reported as 100.
-                        dic.Add("Capacity", ((FullChargeCapacity * 100 / DesignCapacity) > 100 ? (double)100 : (FullChargeCapacity * 100 / DesignCapacity)).ToString("0"));
+                        dic.Add("Capacity", ((FullChargeCapacity * 100 / DesignCapacity) > 100 ? 100 : (FullChargeCapacity * 100 / DesignCapacity)).ToString("0"));
                         dic.Add("DesignCapacity", DesignCapacity.ToString());
                         dic.Add("FullChargeCapacity", FullChargeCapacity.ToString());
 
@@ -332,7 +332,7 @@ namespace Business
                         dic.Add("DeviceName", BatteryBusiness.GetValuePW(objSecond, "DeviceName"));
                         dic.Add("BarCodingNumber", BatteryBusiness.GetValuePW(objSecond, "BarCodingNumber"));
                         dic.Add("AtualCharge", BatteryBusiness.GetValuePW(objSecond, "RemainingPercent"));
-                        dic.Add("Capacity", ((FullChargeCapacity * 100 / DesignCapacity) > 100 ? (double)100 : (FullChargeCapacity * 100 / DesignCapacity)).ToString("0"));
+                        dic.Add("Capacity", ((FullChargeCapacity * 100 / DesignCapacity) > 100 ? 100 : (FullChargeCapacity * 100 / DesignCapacity)).ToString("0"));
                         dic.Add("DesignCapacity", DesignCapacity.ToString());
                         dic.Add("FullChargeCapacity", FullChargeCapacity.ToString());
 

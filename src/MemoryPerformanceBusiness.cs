@@ -128,7 +128,7 @@ namespace Business
                 {
                     // Field 3 of each event is taken as its timestamp; the gap is measured against
                     // the previous event, so the first event starts a run without counting as a gap.
-                    spanTime = Convert.ToDateTime(item.ElementAt(3).Value.ToString()) - lastEventDate;
+                    spanTime = Convert.ToDateTime(item.ElementAt(3).Value) - lastEventDate;
                     if (spanTime.TotalSeconds <= SampleIntervalAlert)
                     {
                         recurrent++;
@@ -141,7 +141,7 @@ namespace Business
                         }                        
                         recurrent = 0;
                     }
-                    lastEventDate = Convert.ToDateTime(item.ElementAt(3).Value.ToString());
+                    lastEventDate = Convert.ToDateTime(item.ElementAt(3).Value);
                 }
                 if (recurrent > mostRecurrent) mostRecurrent = recurrent;
                 properties.Add("AlertMemoryInterval", mostRecurrent >= 12 ? "true" : "false");//12 intervals of 15 seconds are 3 minutes
@@ -171,7 +171,7 @@ namespace Business
                 foreach (var item in listvalues)
                 {
                     // Splits at the first colon only, so values containing colons stay whole.
-                    mem = item.ToString().Split(splitter2, 2);
+                    mem = item.Split(splitter2, 2);
                     if (mem[0].Replace("\r", "").Length > 0)
                     {
                         if (mem[0] == "MaxMemoryCapacity")

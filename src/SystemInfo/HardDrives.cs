@@ -126,16 +126,16 @@ namespace Business.SystemInfo
             // With a single volume every partition maps to it; otherwise an index at or beyond the
             // volume count throws.
             if (listPartitions.Count == 1) index = 0;
-            if (list.Where(a => a["DriveLetter"] == listPartitions[index]["DriveLetter"].ToString() && a["FirstDisk"] == "True").Count() == 0)
+            if (list.Where(a => a["DriveLetter"] == listPartitions[index]["DriveLetter"] && a["FirstDisk"] == "True").Count() == 0)
                 properties["FirstDisk"] = "OK";
             else
                 properties["FirstDisk"] = "";
-            properties["DriveLetter"] = listPartitions[index]["DriveLetter"].ToString();
-            properties["VolumeSerialNumber"] = listPartitions[index]["VolumeSerialNumber"].ToString();
-            properties["FileSystem"] = listPartitions[index]["FileSystem"].ToString();
-            properties["VolumeCapacity"] = listPartitions[index]["VolumeCapacity"].ToString();
-            properties["VolumeFreeSpace"] = listPartitions[index]["VolumeFreeSpace"].ToString();
-            properties["VolumeUsedSpace"] = listPartitions[index]["VolumeUsedSpace"].ToString();
+            properties["DriveLetter"] = listPartitions[index]["DriveLetter"];
+            properties["VolumeSerialNumber"] = listPartitions[index]["VolumeSerialNumber"];
+            properties["FileSystem"] = listPartitions[index]["FileSystem"];
+            properties["VolumeCapacity"] = listPartitions[index]["VolumeCapacity"];
+            properties["VolumeFreeSpace"] = listPartitions[index]["VolumeFreeSpace"];
+            properties["VolumeUsedSpace"] = listPartitions[index]["VolumeUsedSpace"];
         }
 
         /// <summary>
@@ -166,21 +166,21 @@ namespace Business.SystemInfo
                 // text is "500".
                 value = (Util.GetValue(mo["Size"])).Substring(0, value.Length);
                 properties["MarketedSize"] = value + "GB";
-                properties["CacheSize"] = Util.GetValue(string.Empty);
-                properties["PhysicalSectorSize"] = Util.GetValue(string.Empty);
-                properties["LogicalSectorSize"] = Util.GetValue(string.Empty);
-                properties["LogicalSectorCount"] = Util.GetValue(string.Empty);
-                properties["SupportedStandards"] = Util.GetValue(string.Empty);
-                properties["SupportedTransports"] = Util.GetValue(string.Empty);
-                properties["NegotiatedSignalingSpeed"] = Util.GetValue(string.Empty);
-                properties["FormFactor"] = Util.GetValue(string.Empty);
-                properties["RotationRate"] = Util.GetValue(string.Empty);
+                properties["CacheSize"] = string.Empty;
+                properties["PhysicalSectorSize"] = string.Empty;
+                properties["LogicalSectorSize"] = string.Empty;
+                properties["LogicalSectorCount"] = string.Empty;
+                properties["SupportedStandards"] = string.Empty;
+                properties["SupportedTransports"] = string.Empty;
+                properties["NegotiatedSignalingSpeed"] = string.Empty;
+                properties["FormFactor"] = string.Empty;
+                properties["RotationRate"] = string.Empty;
                 // Health values come from this disk's own SMART record, found by its PNP device id.
                 GetTemperatureInformation(properties, Util.GetValue(mo["PNPDeviceID"]));
-                properties["Status"] = Util.GetValue(string.Empty);
-                properties["MasterPasswordCapability"] = Util.GetValue(string.Empty);
-                properties["EraseTime"] = Util.GetValue(string.Empty);
-                properties["ExcessivePasswordAttempts"] = Util.GetValue(string.Empty);
+                properties["Status"] = string.Empty;
+                properties["MasterPasswordCapability"] = string.Empty;
+                properties["EraseTime"] = string.Empty;
+                properties["ExcessivePasswordAttempts"] = string.Empty;
             }
         }
 

@@ -25,7 +25,7 @@ namespace Business.SystemInfo
                 deviceId = Util.GetValue(info["DeviceId"]);
                 properties["Name"] = Util.GetValue(info["Description"]);
 
-                properties["DriverPath"] = Util.GetValue(string.Empty);
+                properties["DriverPath"] = string.Empty;
 
                 GetDriverInformation(deviceId, properties);
                 properties["DIV"] = "DIV";

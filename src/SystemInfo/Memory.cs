@@ -74,7 +74,7 @@ namespace Business.SystemInfo
             // GetMaxMemory gives MaxCapacity in bytes; dividing by 1024 here gives KB, and
             // ConvertBytesToMegabytes later gives GB. For example, 17179869184 becomes 16777216,
             // which becomes 16.00 GB.
-            long maxMemory = long.Parse(MemoryPerformanceBusiness.GetMaxMemory()[0]["MaxCapacity"].ToString());
+            long maxMemory = long.Parse(MemoryPerformanceBusiness.GetMaxMemory()[0]["MaxCapacity"]);
             maxMemory /= 1024;
 
             // 32bits suporta 4194304 = 4gb
@@ -87,15 +87,13 @@ namespace Business.SystemInfo
             double capacity = 0;
             // The first pass sums every module's capacity in MB, because each row needs the grand
             // total. The second pass then builds the rows.
-            foreach (var managementBaseObject in managementObjectSearcher.Get())
+            foreach (ManagementObject physicalMemory in managementObjectSearcher.Get())
             {
-                ManagementObject physicalMemory = (ManagementObject)managementBaseObject;
                 capacity += Util.ConvertBytesToMegabytes(Util.GetValueFloat(physicalMemory["Capacity"]));
             }
 
-            foreach (var managementBaseObject in managementObjectSearcher.Get())
+            foreach (ManagementObject physicalMemory in managementObjectSearcher.Get())
             {
-                ManagementObject physicalMemory = (ManagementObject)managementBaseObject;
                 Dictionary<string, string> properties = new Dictionary<string, string>();
 
                 // The casts to the enums turn WMI codes into names. A code with no matching member
@@ -141,12 +139,12 @@ namespace Business.SystemInfo
             foreach (var item in collectionResult)
             {
                 //AllocatedBaseSize e PeakUsage Em Megabytes
-                decimal totalSize = Util.GetValueDecimal(item["AllocatedBaseSize"]) / (decimal)1024;
+                decimal totalSize = Util.GetValueDecimal(item["AllocatedBaseSize"]) / 1024;
                 properties["TotalSize"] = totalSize.ToString("n2") + " GB";
 
                 // PeakUsage is in MB. The recommended size is allocated size plus peak. For
                 // example, 2048 + 512 MB gives 2.50 GB.
-                decimal RecommendedMemory = Util.GetValueDecimal(item["PeakUsage"]) / (decimal)1024;
+                decimal RecommendedMemory = Util.GetValueDecimal(item["PeakUsage"]) / 1024;
                 decimal TotalMemory = totalSize + RecommendedMemory;
                 properties["RecommendedTotalSize"] = TotalMemory.ToString("n2") + " GB";  
                 properties["PageFile"] = Util.GetValue(item["Caption"]);

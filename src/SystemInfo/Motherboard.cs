@@ -26,8 +26,8 @@ namespace Business.SystemInfo
                 properties["Product"] = Util.GetValue(mo["Product"]);
                 // Chipset and Southbridge have no source here and are always filled from an empty
                 // string, so the keys exist for the report.
-                properties["Chipset"] = Util.GetValue(string.Empty);
-                properties["Southbridge"] = Util.GetValue(string.Empty);
+                properties["Chipset"] = string.Empty;
+                properties["Southbridge"] = string.Empty;
                 //BIOS
                 GetInformationBIOS(properties);
 
@@ -60,7 +60,7 @@ namespace Business.SystemInfo
                 DateTime dt = DateTime.ParseExact(Util.GetValue(mo["ReleaseDate"]).Substring(0, 8), "yyyyMMdd", new System.Globalization.CultureInfo("en-US"));
                 properties["ReleaseDate"] = dt.ToString("MM-dd-yyyy");
                 properties["BIOSVersion"] = Util.GetValue(mo["SMBIOSBIOSVersion"]);
-                properties["ROMSize"] = Util.GetValue(string.Empty);
+                properties["ROMSize"] = string.Empty;
                 properties["SMVersion"] = Util.GetValue(mo["Version"]);
             }
         }

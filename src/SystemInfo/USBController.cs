@@ -25,7 +25,7 @@ namespace Business.SystemInfo
 
                 properties["Name"] = Util.GetValue(controller["Name"]);
                 properties["Manufacturer"] = Util.GetValue(controller["Manufacturer"]);
-                properties["DeviceVersion"] = Util.GetValue(string.Empty);
+                properties["DeviceVersion"] = string.Empty;
                 #endregion
 
                 #region Observações padrão
