@@ -191,8 +191,7 @@ namespace Business
             // OverflowException. A value with the top bit set parses as negative, and the DateTime
             // constructor rejects it.
             long data = long.Parse(strHex, NumberStyles.HexNumber);
-            DateTime dtData = new DateTime(data);
-            return dtData;
+            return new DateTime(data);
         }
 
         /// <summary>
@@ -206,9 +205,7 @@ namespace Business
             // Same tick parsing as mConvertHexToUTCDateTime, but only the en-US date part is
             // returned.
             long data = long.Parse(strHex, NumberStyles.HexNumber);
-            DateTime dtData = new DateTime(data);
-            string ddd = dtData.ToString("MM/dd/yyyy", culture);
-            return ddd;
+            return new DateTime(data).ToString("MM/dd/yyyy", culture);
         }
 
         /// <summary>
@@ -240,8 +237,7 @@ namespace Business
                         byte.Parse(hexString.Substring(2, 2), NumberStyles.HexNumber) << 8 |
                         byte.Parse(hexString.Substring(4, 2), NumberStyles.HexNumber) << 16;
 
-            var data = new DateTime(1, 1, 1).AddDays(dias);
-            return data;
+            return new DateTime(1, 1, 1).AddDays(dias);
         }
 
         //Convert a Hexadecimal String to Ascii

@@ -385,7 +385,7 @@ namespace Business
 
             SmartBattery sb = new SmartBattery();
             
-            string result = sb.GetPwrMgrInstallPath();
+            sb.GetPwrMgrInstallPath();
 
             uint batNo = 2;
             if (primaryBattery)
@@ -591,7 +591,7 @@ namespace Business
 
                 // The native call fills the flag struct once. The same flags are then applied to
                 // every WMI battery in order.
-                int j = gb(ref BInformation);
+                gb(ref BInformation);
                 ManagementObjectSearcher query = new ManagementObjectSearcher("root\\CIMV2", "SELECT DeviceID, Name, EstimatedChargeRemaining FROM Win32_Battery");
 
                 foreach (ManagementObject result in query.Get())
@@ -689,7 +689,7 @@ namespace Business
                 }
 
                 WorkarroundPathSoftware(list);
-                bool freed = FreeLibrary(lib);
+                FreeLibrary(lib);
                 return list;
             }
             catch (Exception err)
@@ -1010,8 +1010,7 @@ namespace Business
         public static bool IsInstalledPM()
         {
             string sPath = GetPMInstallPath();
-            var result = (!(string.IsNullOrEmpty(sPath)));
-            return result;
+            return !string.IsNullOrEmpty(sPath);
         }
 
         /// <summary>

@@ -194,8 +194,7 @@ namespace Business
                 doc.Load(f.FullName);
                 XmlNodeReader reader = new XmlNodeReader(doc.DocumentElement);
                 XmlSerializer ser = new XmlSerializer(lstLastCriticalEvents.GetType());
-                object obj = ser.Deserialize(reader);
-                return (List<CriticalEvents>)obj;
+                return (List<CriticalEvents>)ser.Deserialize(reader);
             }
             else
                 return lstLastCriticalEvents;
@@ -215,8 +214,7 @@ namespace Business
                 doc.Load(f.FullName);
                 XmlNodeReader reader = new XmlNodeReader(doc.DocumentElement);
                 XmlSerializer ser = new XmlSerializer(listLOGLastCriticalEvents.GetType());
-                object obj = ser.Deserialize(reader);
-                return (List<CriticalEventsLOG>)obj;
+                return (List<CriticalEventsLOG>)ser.Deserialize(reader);
             }
             else
                 return listLOGLastCriticalEvents;

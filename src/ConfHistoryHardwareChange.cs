@@ -195,8 +195,7 @@ namespace Business
 
             }
             // Newest first, so the display and the saved file list recent changes at the top.
-            var changeLogLastList = lstLastHardwareChangeLOG.OrderByDescending(l => l.Date).ToList();
-            return changeLogLastList;
+            return lstLastHardwareChangeLOG.OrderByDescending(l => l.Date).ToList();
         }
 
         /// <summary>
@@ -275,8 +274,7 @@ namespace Business
                 xmlDoc.Load(file.FullName);
                 XmlNodeReader oXmlReader = new XmlNodeReader(xmlDoc.DocumentElement);
                 XmlSerializer oXmlSerializer = new XmlSerializer(lstLastHardwareChange.GetType());
-                object oResult = oXmlSerializer.Deserialize(oXmlReader);
-                return (List<HardwareChange>)oResult;
+                return (List<HardwareChange>)oXmlSerializer.Deserialize(oXmlReader);
 
             }
             else return lstLastHardwareChange;
@@ -301,8 +299,7 @@ namespace Business
                 xmlDoc.Load(file.FullName);
                 XmlNodeReader oXmlReader = new XmlNodeReader(xmlDoc.DocumentElement);
                 XmlSerializer oXmlSerializer = new XmlSerializer(lstLastHardwareChangeLOG.GetType());
-                object oResult = oXmlSerializer.Deserialize(oXmlReader);
-                return (List<HardwareChangeLOG>)oResult;
+                return (List<HardwareChangeLOG>)oXmlSerializer.Deserialize(oXmlReader);
 
             }
             else return lstLastHardwareChangeLOG;

@@ -248,8 +248,7 @@ namespace Business
                 doc.Load(fileLast.FullName);
                 XmlNodeReader reader = new XmlNodeReader(doc.DocumentElement);
                 var mySerializer = new XmlSerializer(list.GetType());
-                var obj = mySerializer.Deserialize(reader);
-                return (List<InitialServices>)obj;
+                return (List<InitialServices>)mySerializer.Deserialize(reader);
             }
             else
             {
@@ -280,8 +279,7 @@ namespace Business
                 doc.Load(fileLast.FullName);
                 XmlNodeReader reader = new XmlNodeReader(doc.DocumentElement);
                 var mySerializer = new XmlSerializer(list.GetType());
-                var obj = mySerializer.Deserialize(reader);
-                return (List<InitialServicesLOG>)obj;
+                return (List<InitialServicesLOG>)mySerializer.Deserialize(reader);
             }
             else
             {

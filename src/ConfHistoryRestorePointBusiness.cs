@@ -202,11 +202,9 @@ namespace Business
                     lstProgram.Add(log);
                 }
             }
-            List<RestorePointLOG> returnList = lstProgram
+            return lstProgram
                 .OrderByDescending(l => l.DateEvent)
                 .ToList();
-
-            return returnList;
         }
 
         private static void SaveNewList(List<RestorePoint> lstCurrentRestorePoint, List<RestorePoint> lstLastRestorePoint, List<RestorePoint> listDiff)
@@ -215,19 +213,16 @@ namespace Business
             // last change stays the newest and remains the comparison base.
             if (listDiff.Count > 0)
             {
-                var all = lstCurrentRestorePoint.Except(lstLastRestorePoint).ToList();
-
                 // The whole current list is saved, not just the differences, so the file stays a
                 // full snapshot.
                 XmlSerializer xsSubmit = new XmlSerializer(lstCurrentRestorePoint.GetType());
-                var subReq = lstCurrentRestorePoint;
 
                 StringBuilder sb = new StringBuilder();
                 XmlWriterSettings xws = new XmlWriterSettings();
                 xws.Encoding = Encoding.UTF8;
                 xws.Indent = true;
                 XmlWriter xw = XmlWriter.Create(sb, xws);
-                xsSubmit.Serialize(xw, subReq);
+                xsSubmit.Serialize(xw, lstCurrentRestorePoint);
                 XmlDocument doc = new XmlDocument();
                 doc.LoadXml(sb.ToString());
 
@@ -259,8 +254,7 @@ namespace Business
                 //Serializar o arquivo
                 XmlNodeReader xmlReader = new XmlNodeReader(doc.DocumentElement);
                 XmlSerializer x = new XmlSerializer(returnList.GetType());
-                object result = x.Deserialize(xmlReader);
-                return (List<RestorePoint>)result;
+                return (List<RestorePoint>)x.Deserialize(xmlReader);
             }
             else
                 return returnList;
@@ -290,10 +284,8 @@ namespace Business
                 //Serializar o arquivo
                 XmlNodeReader xmlReader = new XmlNodeReader(doc.DocumentElement);
                 XmlSerializer x = new XmlSerializer(returnList.GetType());
-                object result = x.Deserialize(xmlReader);
-
                 //Deserializing XML string int Object
-                return (List<RestorePointLOG>)result;
+                return (List<RestorePointLOG>)x.Deserialize(xmlReader);
             }
             else
                 return returnList;
@@ -387,7 +379,6 @@ namespace Business
                 // zone.
                 DateTime SourcedateV = DateTime.SpecifyKind(
                     DateTime.Parse(dateSystemTime.ToString()), DateTimeKind.Utc);
-                DateTime UTCdateV = SourcedateV.ToUniversalTime();
                 DateTime LocalDateV = SourcedateV.ToLocalTime();
 
                 // Dates are kept and compared in local time, so a time zone change between runs

@@ -112,10 +112,7 @@ namespace Business
             if (dataParamI == DateTime.MinValue && dataParamF == DateTime.MinValue)
                 forcedData = true;
 
-            List<Dictionary<string, string>> ReturnChangeList = CompareListSoftwareChange(dataParamI, dataParamF, forcedData);
-
-
-            return ReturnChangeList;
+            return CompareListSoftwareChange(dataParamI, dataParamF, forcedData);
         }
 
         /// <summary>
@@ -188,9 +185,7 @@ sort -Property DisplayName -Unique";
             // user-removable, and returns them sorted by name with duplicate names dropped.
             PowershellScript pscript = new PowershellScript(script);
 
-            List<SoftwareChange> lstCurrentSoftwareChange = pscript.Run(new Converter<System.Management.Automation.PSObject, SoftwareChange>((System.Management.Automation.PSObject pso) => (SoftwareChange)pso));
-
-            return lstCurrentSoftwareChange;
+            return pscript.Run(new Converter<System.Management.Automation.PSObject, SoftwareChange>((System.Management.Automation.PSObject pso) => (SoftwareChange)pso));
         }
 
         /// <summary>
@@ -207,9 +202,7 @@ sort -Property DisplayName -Unique";
             IEnumerable<SoftwareChange> remove = previous.Where(p => !current.Any(c => c.Equals(p))); //Softwares que estao em previous que nao estao em current
 
             // Union uses Equals together with GetHashCode, so an entry listed twice is kept once.
-            List<SoftwareChange> DifferencesList = add.Union(remove).ToList(); //Uni os dados
-
-            return DifferencesList;
+            return add.Union(remove).ToList(); //Uni os dados
         }
 
         /// <summary>
@@ -276,9 +269,7 @@ sort -Property DisplayName -Unique";
             }
 
             //Ordena o log por ordem decrescente de data
-            List<SoftwareChangeLOG> returnLstLog = lstLog.OrderByDescending(l => l.Date).ToList();
-
-            return returnLstLog; //adiciona no log de software todas as diferenças encontradas
+            return lstLog.OrderByDescending(l => l.Date).ToList(); //adiciona no log de software todas as diferenças encontradas
         }
 
         /// <summary>
@@ -360,9 +351,7 @@ sort -Property DisplayName -Unique";
                 XmlNodeReader nodereader = new XmlNodeReader(doc.DocumentElement); //Cria um serializer para o xml
                 XmlSerializer serializer = new XmlSerializer(lstLastSoftwareChange.GetType()); //obtém o tipode dado que esta serializado na lista
 
-                object item = serializer.Deserialize(nodereader); //Deserializa para a lista correspondente
-
-                return (List<SoftwareChange>)item;
+                return (List<SoftwareChange>)serializer.Deserialize(nodereader); //Deserializa para a lista correspondente
             }
             else
                 return lstLastSoftwareChange;
@@ -395,9 +384,7 @@ sort -Property DisplayName -Unique";
                 XmlNodeReader nodereader = new XmlNodeReader(doc.DocumentElement); //Cria um serializer para o xml
                 XmlSerializer serializer = new XmlSerializer(lstLog.GetType()); //obtém o tipode dado que esta serializado na lista
 
-                object item = serializer.Deserialize(nodereader); //Deserializa para a lista correspondente
-
-                return (List<SoftwareChangeLOG>)item;
+                return (List<SoftwareChangeLOG>)serializer.Deserialize(nodereader); //Deserializa para a lista correspondente
             }
             else
                 return lstLog;

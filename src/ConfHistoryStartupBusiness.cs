@@ -174,9 +174,7 @@ namespace Business
                 }
             }
 
-            var lstResult = lstLog.OrderByDescending(l => l.Date).ToList();
-
-            return lstResult;
+            return lstLog.OrderByDescending(l => l.Date).ToList();
 
         }     
 
@@ -189,7 +187,6 @@ namespace Business
             // written, not just the changes.
             if (listDiff.Count > 0)
             {
-                var listStartupSave = lstCurrentStartup.Except(lstLastStartup).ToList();
                 XmlSerializer xs = new XmlSerializer(lstCurrentStartup.GetType());
                 StringBuilder sb = new StringBuilder();
 
@@ -227,8 +224,7 @@ namespace Business
                 xml.Load(fileInfo.FullName);
                 XmlNodeReader read = new XmlNodeReader(xml.DocumentElement);
                 XmlSerializer xs = new XmlSerializer(ListStart.GetType());
-                var resultObj = xs.Deserialize(read);
-                return (List<Startup>)resultObj;
+                return (List<Startup>)xs.Deserialize(read);
             }
 
             return ListStart;
@@ -255,8 +251,7 @@ namespace Business
                 xml.Load(fileInfo.FullName);
                 XmlNodeReader read = new XmlNodeReader(xml.DocumentElement);
                 XmlSerializer xs = new XmlSerializer(ListStart.GetType());
-                var resultObj = xs.Deserialize(read);
-                return (List<StartupLOG>)resultObj;
+                return (List<StartupLOG>)xs.Deserialize(read);
             }
 
             return ListStart;
