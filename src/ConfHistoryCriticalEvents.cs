@@ -302,11 +302,11 @@ namespace Business
                     {
                         Description = Util.GetValue(moReturnEvg["Message"]).Replace("\r\n", "{BR}")
                     };
-                    DateTime D;
+                    DateTime dateEvent;
                     // If the reparse fails, DateEvent stays DateTime.MinValue and the event is
                     // still kept.
-                    if (DateTime.TryParse(datestring, out D))
-                        ce.DateEvent = D;
+                    if (DateTime.TryParse(datestring, out dateEvent))
+                        ce.DateEvent = dateEvent;
                     lstCurrentCriticalEvents.Add(ce);
                 }
                 catch { }

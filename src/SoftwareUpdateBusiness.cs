@@ -326,8 +326,8 @@ namespace Business
                     return subList;
                 }
 
-                List<Dictionary<string, string>> infomationsSWU = SoftwareUpdateBusiness.GetSUData();
-                foreach (Dictionary<string, string> entry in infomationsSWU)
+                List<Dictionary<string, string>> informationsSWU = SoftwareUpdateBusiness.GetSUData();
+                foreach (Dictionary<string, string> entry in informationsSWU)
                 {
                     if (Util.GetValue(entry["tvsuInstalled"]) == "false")
                     {
