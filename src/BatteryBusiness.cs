@@ -233,12 +233,12 @@ namespace Business
                 // main entry followed by a second entry.
                 if (InitialValuesBusiness.IsWin8())
                 {
-                    Dictionary<string, string> dic1 = LoadSmartBattery(true);
-                    dic1.Add("BatterySoftwareInstaled", "true");
-                    list.Add(dic1);
-                    dic1 = LoadSmartBattery(false);
-                    dic1.Add("BatterySoftwareInstaled", "true");
-                    list.Add(dic1);
+                    Dictionary<string, string> batteryData = LoadSmartBattery(true);
+                    batteryData.Add("BatterySoftwareInstaled", "true");
+                    list.Add(batteryData);
+                    batteryData = LoadSmartBattery(false);
+                    batteryData.Add("BatterySoftwareInstaled", "true");
+                    list.Add(batteryData);
                 }
                 else
                 {
@@ -251,23 +251,23 @@ namespace Business
 
                     object objMain, objSecond;
                     objMain = BatteryBusiness.GetPMObj(1);
-                    int start_1;
+                    int start;
                     double DesignCapacity, FullChargeCapacity;
 
                     if (BatteryBusiness.GetValuePW(objMain, "Condition", "MyCondition").ToUpper() != "NOT INSTALLED")
                     {
-                        start_1 = BatteryBusiness.GetValuePW(objMain, "DesignCapacity").IndexOf(" ");
-                        if (start_1 < 0) start_1 = BatteryBusiness.GetValuePW(objMain, "DesignCapacity").ToLower().IndexOf("wh");
+                        start = BatteryBusiness.GetValuePW(objMain, "DesignCapacity").IndexOf(" ");
+                        if (start < 0) start = BatteryBusiness.GetValuePW(objMain, "DesignCapacity").ToLower().IndexOf("wh");
 
                         // The number is the text before the first space, or before "wh" when there
                         // is no space. It is parsed with en-US rules, so "47.52 Wh" and "47.52Wh"
                         // both give 47.52 whatever the machine culture is. An empty value or "-"
                         // gives 0.
-                        DesignCapacity = BatteryBusiness.GetValuePW(objMain, "DesignCapacity").Length == 0 || BatteryBusiness.GetValuePW(objMain, "DesignCapacity") == "-" ? 0 : Convert.ToDouble(BatteryBusiness.GetValuePW(objMain, "DesignCapacity").Substring(0, start_1).Trim(), CultureInfo.CreateSpecificCulture("en-US"));
+                        DesignCapacity = BatteryBusiness.GetValuePW(objMain, "DesignCapacity").Length == 0 || BatteryBusiness.GetValuePW(objMain, "DesignCapacity") == "-" ? 0 : Convert.ToDouble(BatteryBusiness.GetValuePW(objMain, "DesignCapacity").Substring(0, start).Trim(), CultureInfo.CreateSpecificCulture("en-US"));
 
-                        start_1 = BatteryBusiness.GetValuePW(objMain, "FullChargeCapacity").IndexOf(" ");
-                        if (start_1 < 0) start_1 = BatteryBusiness.GetValuePW(objMain, "FullChargeCapacity").ToLower().IndexOf("wh");
-                        FullChargeCapacity = BatteryBusiness.GetValuePW(objMain, "FullChargeCapacity").Length == 0 || BatteryBusiness.GetValuePW(objMain, "FullChargeCapacity") == "-" ? 0 : Convert.ToDouble(BatteryBusiness.GetValuePW(objMain, "FullChargeCapacity").Substring(0, start_1).Trim(), CultureInfo.CreateSpecificCulture("en-US"));
+                        start = BatteryBusiness.GetValuePW(objMain, "FullChargeCapacity").IndexOf(" ");
+                        if (start < 0) start = BatteryBusiness.GetValuePW(objMain, "FullChargeCapacity").ToLower().IndexOf("wh");
+                        FullChargeCapacity = BatteryBusiness.GetValuePW(objMain, "FullChargeCapacity").Length == 0 || BatteryBusiness.GetValuePW(objMain, "FullChargeCapacity") == "-" ? 0 : Convert.ToDouble(BatteryBusiness.GetValuePW(objMain, "FullChargeCapacity").Substring(0, start).Trim(), CultureInfo.CreateSpecificCulture("en-US"));
 
                         dic.Add("BatteryNo", "main");
                         dic.Add("ID", BatteryBusiness.GetValuePW(objMain, "BarCodingNumber") + BatteryBusiness.GetValuePW(objMain, "DeviceName"));
@@ -318,13 +318,13 @@ namespace Business
 
                     if (BatteryBusiness.GetValuePW(objSecond, "Condition", "MyCondition").ToUpper() != "NOT INSTALLED")
                     {
-                        start_1 = BatteryBusiness.GetValuePW(objSecond, "DesignCapacity").IndexOf(" ");
-                        if (start_1 < 0) start_1 = BatteryBusiness.GetValuePW(objSecond, "DesignCapacity").ToLower().IndexOf("wh");
-                        DesignCapacity = BatteryBusiness.GetValuePW(objSecond, "DesignCapacity").Length == 0 || BatteryBusiness.GetValuePW(objSecond, "DesignCapacity") == "-" ? 0 : Convert.ToDouble(BatteryBusiness.GetValuePW(objSecond, "DesignCapacity").Substring(0, start_1).Trim(), CultureInfo.CreateSpecificCulture("en-US"));
+                        start = BatteryBusiness.GetValuePW(objSecond, "DesignCapacity").IndexOf(" ");
+                        if (start < 0) start = BatteryBusiness.GetValuePW(objSecond, "DesignCapacity").ToLower().IndexOf("wh");
+                        DesignCapacity = BatteryBusiness.GetValuePW(objSecond, "DesignCapacity").Length == 0 || BatteryBusiness.GetValuePW(objSecond, "DesignCapacity") == "-" ? 0 : Convert.ToDouble(BatteryBusiness.GetValuePW(objSecond, "DesignCapacity").Substring(0, start).Trim(), CultureInfo.CreateSpecificCulture("en-US"));
 
-                        start_1 = BatteryBusiness.GetValuePW(objSecond, "FullChargeCapacity").IndexOf(" ");
-                        if (start_1 < 0) start_1 = BatteryBusiness.GetValuePW(objSecond, "FullChargeCapacity").ToLower().IndexOf("wh");
-                        FullChargeCapacity = BatteryBusiness.GetValuePW(objSecond, "FullChargeCapacity").Length == 0 || BatteryBusiness.GetValuePW(objSecond, "FullChargeCapacity") == "-" ? 0 : Convert.ToDouble(BatteryBusiness.GetValuePW(objSecond, "FullChargeCapacity").Substring(0, start_1).Trim(), CultureInfo.CreateSpecificCulture("en-US"));
+                        start = BatteryBusiness.GetValuePW(objSecond, "FullChargeCapacity").IndexOf(" ");
+                        if (start < 0) start = BatteryBusiness.GetValuePW(objSecond, "FullChargeCapacity").ToLower().IndexOf("wh");
+                        FullChargeCapacity = BatteryBusiness.GetValuePW(objSecond, "FullChargeCapacity").Length == 0 || BatteryBusiness.GetValuePW(objSecond, "FullChargeCapacity") == "-" ? 0 : Convert.ToDouble(BatteryBusiness.GetValuePW(objSecond, "FullChargeCapacity").Substring(0, start).Trim(), CultureInfo.CreateSpecificCulture("en-US"));
 
                         dic.Add("BatteryNo", "second");
                         dic.Add("ID", BatteryBusiness.GetValuePW(objSecond, "BarCodingNumber") + BatteryBusiness.GetValuePW(objSecond, "DeviceName"));
@@ -1022,8 +1022,8 @@ namespace Business
             try
             {
                 string _value = "";
-                var obj1 = value.GetType().GetProperty(vobj).GetValue(value, null);
-                var v = obj1.GetType().GetProperty(skey).GetValue(obj1, null);
+                var propertyValue = value.GetType().GetProperty(vobj).GetValue(value, null);
+                var v = propertyValue.GetType().GetProperty(skey).GetValue(propertyValue, null);
 
                 if (v == null) return string.Empty;
 
@@ -1137,9 +1137,9 @@ namespace Business
             {
                 // Product and serial are placed into the XML template by string.Format, in that
                 // order, as {0} and {1}.
-                string xml2 = string.Format(xmlWSBattery, product, serial);
+                string xml = string.Format(xmlWSBattery, product, serial);
 
-                System.Net.WebRequest request = System.Net.WebRequest.Create(string.Format(pathBaseWSbattery, xml2));
+                System.Net.WebRequest request = System.Net.WebRequest.Create(string.Format(pathBaseWSbattery, xml));
                 System.Net.WebResponse response = request.GetResponse();
                 // The response is decoded as ISO-8859-1, not with the encoding the server may
                 // declare.
